@@ -306,30 +306,30 @@ internal static class SpecimenSet
             CK("end_date", "2027-03-31", 3, Confidence.Low, raw: null),
             CK("contract_value", "96000.00", 4, Confidence.Low, raw: null),
             CK("annual_rent", "96000.00", 5, Confidence.Low, raw: null),
-            CK("security_deposit", "4800.00", 6, Confidence.Text, raw: "٤٨٠٠ AED"),
+            CK("security_deposit", "4800.00", 6, Confidence.Medium, raw: "٤٨٠٠ AED"),
             CK("landlord_name_en", "SPECIMEN HOLDINGS FZE", 7, Confidence.Low, raw: null),
             CK("tenant_name_en", "SPECIMEN TENANT TWO", 8, Confidence.Low, raw: null),
             CK("landlord_name_ar", "شركة النموذج للعقارات ذ.م.م", 7, Confidence.Low, raw: null),
-            CK("tenant_name_ar", "نموذج مستأجر تجريبي", 8, Confidence.Text, raw: null),
-            CK("building_name", "برج النموذج Tower 4", 9, Confidence.Confusable, raw: null),
+            CK("tenant_name_ar", "نموذج مستأجر تجريبي", 8, Confidence.Medium, raw: null),
+            CK("building_name", "برج النموذج Tower 4", 9, Confidence.Low, raw: null),
         };
 
         return new DocumentResult(
             Path.GetFileName(cleanSpecimenPath),
             "ejari",
-            ExtractionTier.Native,
+            ExtractionTier.TemplateText,
             fields,
             [new RedFlag("RF03", "Composed showcase: a deposit outside the norm band.", "security_deposit")],
             [
                 new PaymentRow(1, "2026-04-01", "24000.00", "AED", "000101", "بنك النموذج الوطني", Confidence.Low, "base_rent"),
                 new PaymentRow(2, "2026-07-01", "24000.00", "AED", "000102", "بنك النموذج الوطني", Confidence.Low, "base_rent"),
-                new PaymentRow(3, "2026-10-01", "24000.00", "AED", "000103", "بنك النموذج الوطني", Confidence.Text, "base_rent"),
-                new PaymentRow(4, "2027-01-01", "24000.00", "AED", "000104", "بنك النموذج الوطني", Confidence.Confusable, "base_rent"),
+                new PaymentRow(3, "2026-10-01", "24000.00", "AED", "000103", "بنك النموذج الوطني", Confidence.Medium, "base_rent"),
+                new PaymentRow(4, "2027-01-01", "24000.00", "AED", "000104", "بنك النموذج الوطني", Confidence.Low, "base_rent"),
             ],
-            ExtractionRoute.Reader);
+            ExtractionRoute.Text);
 
         // When raw is null, the printed text of that box is used as the raw value.
         ExtractedField CK(string name, string value, int box, Confidence c, string? raw = null) =>
-            new(name, value, raw ?? boxes[box].Text, c, new Provenance(1, boxes[box].X, boxes[box].Y, boxes[box].Width, boxes[box].Height), ExtractionTier.Native);
+            new(name, value, raw ?? boxes[box].Text, c, new Provenance(1, boxes[box].X, boxes[box].Y, boxes[box].Width, boxes[box].Height), ExtractionTier.TemplateText);
     }
 }

@@ -42,7 +42,7 @@ public sealed class ImagePageSource(Func<IImageDecoder> decoder) : IPageSource
                     width, height), width, height);
             // The photo deskew runs only when no axis is found; a detected axis leaves the page as
             // is.
-            if (Preprocessing.DetectAxis(gray, width, height) == Axis.Unknown)
+            if (Preprocessing.DetectAxis(gray, width, height) == PageAxis.Unknown)
                 (gray, _) = Preprocessing.DeskewPhoto(gray, width, height);
             yield return new RasterPage(page + 1, width, height, gray);
         }

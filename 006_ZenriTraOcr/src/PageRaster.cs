@@ -2,12 +2,6 @@ using ZenriTra.Core.Ingestion;
 
 namespace ZenriTra.Ocr;
 
-/// <summary>One PDF page at the detector's input colourspace.</summary>
-public readonly record struct RasterPage(int PageNumber, int Width, int Height, float[] Rgb);
-
-/// <summary>A whole decoded image, held in the detector's colourspace.</summary>
-public readonly record struct DecodedImage(float[] Rgb, int Width, int Height);
-
 public interface IImageDecoder
 {
     /// <summary>

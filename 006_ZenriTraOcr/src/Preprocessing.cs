@@ -7,6 +7,9 @@ public enum PageAxis
 
     /// <summary>Text lines run vertically.</summary>
     Vertical = 1,
+
+    /// <summary>No usable projection: a near-blank or near-solid page.</summary>
+    Unknown = 2,
 }
 
 /// <summary>
@@ -94,7 +97,7 @@ public static class Preprocessing
     public static PageAxis DetectAxis(float[] rgb, int width, int height)
     {
         var ink = ToInk(rgb, width, height, out var inkFraction);
-        if (inkFraction < 0.002 || inkFraction > 0.9) return PageAxis.Horizontal;
+        if (inkFraction < 0.002 || inkFraction > 0.9) return PageAxis.Unknown;
 
         var (rowCv, colCv) = ProfileCvs(ink, width, height);
         // Vertical is chosen only when column variation beats row variation by 25%, so near-equal

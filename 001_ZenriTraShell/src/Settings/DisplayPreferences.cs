@@ -14,7 +14,7 @@ public static class DisplayPreferences
     {
         // ISO is already the display shape, and blank input has nothing to convert, so both pass
         // through untouched.
-        if (DateFormat == DateDisplayFormat.YearMonthDay || string.IsNullOrWhiteSpace(isoValue))
+        if (DateFormat == DateDisplayFormat.Iso || string.IsNullOrWhiteSpace(isoValue))
         {
             return isoValue;
         }

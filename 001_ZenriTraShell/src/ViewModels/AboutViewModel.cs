@@ -156,7 +156,7 @@ public sealed class AboutViewModel
     public string NoticesText => Notices.Text;
 
     private static string Describe(ScanEngineChoice choice) => choice switch {
-        ScanEngineChoice.HighAccuracy => Strings.About_EngineHighAccuracy,
+        ScanEngineChoice.HighAccuracyPack => Strings.About_EngineHighAccuracy,
         _ => Strings.About_EngineBundled
     };
 

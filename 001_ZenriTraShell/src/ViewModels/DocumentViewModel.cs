@@ -56,8 +56,8 @@ public sealed class DocumentViewModel : ObservableObject
         SourcePath = fullPath;
         SourceFile = Path.GetFileName(fullPath);
         FormFamily = "";
-        Tier = ExtractionTier.TextLayer;
-        Route = ExtractionRoute.Preprocess;
+        Tier = ExtractionTier.TemplateText;
+        Route = ExtractionRoute.Text;
         RedFlags = Array.Empty<RedFlag>();
         Fields = new ObservableCollection<FieldViewModel>();
         ReviewFields = new ObservableCollection<FieldViewModel>();
@@ -167,8 +167,8 @@ public sealed class DocumentViewModel : ObservableObject
         var row = new PaymentRowViewModel(new PaymentRow(
             Payments.Count == 0 ? 1 : Payments.Max(p => p.Sequence) + 1,
             DueDate: null, Amount: null, Currency: InferredCurrency,
-            ChequeNumber: null, BankName: null, Confidence.Low, Profile: "unknown",
-            Origin: PaymentOrigin.Edited));
+            ChequeNumber: null, BankName: null, Confidence.Low, ChargeType: "unknown",
+            Origin: PaymentOrigin.Manual));
         Payments.Add(row);
         return row;
     }

@@ -21,6 +21,7 @@ public sealed class FieldViewModel : ObservableObject
         Confidence = f.Confidence;
         Provenance = f.Provenance;
         Tier = f.Tier;
+        SourceFamily = f.SourceFamily;
     }
 
     public string Name { get; }
@@ -30,7 +31,9 @@ public sealed class FieldViewModel : ObservableObject
     public Confidence Confidence { get; }
     public Provenance Provenance { get; }
     public ExtractionTier Tier { get; }
-    public bool FromOcr => Tier == ExtractionTier.Ocr;
+    /// <summary>The family whose document gave this field, in a merged result; carried back on export.</summary>
+    public string? SourceFamily { get; }
+    public bool FromOcr => Tier == ExtractionTier.TemplateOcr;
 
     /// <summary>
     /// The field's value as stored. A date column holds its ISO storage form here
@@ -88,11 +91,11 @@ public sealed class FieldViewModel : ObservableObject
         };
 
     /// <summary>
-    /// Blank or whitespace values go back as null; candidates are always dropped.
+    /// Blank or whitespace values go back as null; the source family rides through.
     /// </summary>
     public ExtractedField ToField() => new(Name,
         string.IsNullOrWhiteSpace(Value) ? null : Value, RawText, Confidence,
-        Provenance, Tier, Candidates: null);
+        Provenance, Tier, SourceFamily: SourceFamily);
 }
 
 /// <summary>
@@ -155,7 +158,7 @@ public sealed class PaymentRowViewModel : ObservableObject
         || !string.Equals(TotalAmount, _source.TotalAmount, StringComparison.Ordinal);
 
     /// <summary>
-    /// The row as it stands. Edited rows carry <see cref="PaymentOrigin.Edited"/>
+    /// The row as it stands. Edited rows carry <see cref="PaymentOrigin.Manual"/>
     /// (ADR-0016) so a re-run — which rebuilds the grid over the new engine rows —
     /// reports them Preserved. Every other part of the row rides through the grid
     /// untouched (ADR-0020).
@@ -167,6 +170,6 @@ public sealed class PaymentRowViewModel : ObservableObject
         PeriodLabel = PeriodLabel,
         VatAmount = VatAmount,
         TotalAmount = TotalAmount,
-        Origin = IsEdited ? PaymentOrigin.Edited : _source.Origin
+        Origin = IsEdited ? PaymentOrigin.Manual : _source.Origin
     };
 }

@@ -62,7 +62,7 @@ public static class GenerateSchedule
                 Amount: amount.ToString("0.####", CultureInfo.InvariantCulture),
                 Currency: null, ChequeNumber: null, BankName: null,
                 Confidence: Confidence.Low, chargeType,
-                Origin: PaymentOrigin.Generated));
+                Origin: PaymentOrigin.Derived));
         }
         return rows;
     }

@@ -27,7 +27,7 @@ public sealed class KeyDateRowViewModel
         DateText = ZenriTra.Shell.Settings.DisplayPreferences.Format(date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)) ?? "";
         // A payment with a sequence number is named by that number, for example the third payment;
         // a payment without one falls back to the kind's name like any other date.
-        What = date.Kind == KeyDateKind.Payment && date.PaymentSequence is { } n
+        What = date.Kind == KeyDateKind.PaymentDue && date.PaymentSequence is { } n
             ? string.Format(CultureInfo.CurrentCulture, words.KeyDatePayment, n)
             : words.KeyDateKind(date.Kind);
         Contract = date.ContractReference;
@@ -164,7 +164,7 @@ public sealed class KeyDatesViewModel : ObservableObject
     {
         _main.SelectedDocument = row.Document;
 
-        if (row.Date.Kind == KeyDateKind.Payment)
+        if (row.Date.Kind == KeyDateKind.PaymentDue)
         {
             // When no payment has this sequence the selection becomes null.
             _main.SelectedPayment = row.Document.Payments
@@ -175,7 +175,7 @@ public sealed class KeyDatesViewModel : ObservableObject
         // For a notice date the evidence is the day the contract ends —
         // that is the figure somebody corrects, and the one the date was
         // subtracted from.
-        var name = row.Date.Kind == KeyDateKind.NoticeDate ? "end_date" : row.Date.Inputs[0];
+        var name = row.Date.Kind == KeyDateKind.NoticeBy ? "end_date" : row.Date.Inputs[0];
         _main.SelectedField = row.Document.Fields.FirstOrDefault(f => f.Name == name);
     }
 
@@ -220,8 +220,8 @@ public sealed class KeyDatesViewModel : ObservableObject
     /// </summary>
     private static string? NoteFor(ContractKeyDates c) => c.NoNoticeDate switch
     {
-        NoNoticeDateReason.NoNoticePeriod => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoNoticeDays, c.ContractReference),
-        NoNoticeDateReason.NoticeUnreadable => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoticeUnreadable, c.ContractReference),
+        NoNoticeDateReason.NoNoticeDays => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoNoticeDays, c.ContractReference),
+        NoNoticeDateReason.NoticeDaysUnreadable => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoticeUnreadable, c.ContractReference),
         NoNoticeDateReason.NoEndDate => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoEndDate, c.ContractReference),
         _ => null,
     };

@@ -107,7 +107,7 @@ public sealed class MainViewModel : ObservableObject
     public FieldViewModel? SelectedField { get => _selectedField; set => Set(ref _selectedField, value); }
     public PaymentRowViewModel? SelectedPayment { get => _selectedPayment; set => Set(ref _selectedPayment, value); }
     public IReadOnlyList<FieldViewModel> SelectedFieldsView =>
-        SelectedDocument?.ReviewFields ?? Array.Empty<FieldViewModel>();
+        (IReadOnlyList<FieldViewModel>?)SelectedDocument?.ReviewFields ?? Array.Empty<FieldViewModel>();
 
     public bool IsBusy
     {
@@ -351,9 +351,9 @@ public sealed class MainViewModel : ObservableObject
     {
         if (!HasUnsavedReview) return true;
         // With no handler set, closing goes ahead and discards the unsaved review.
-        return (AskBeforeClosing?.Invoke() ?? CloseChoice.Close) switch
+        return (AskBeforeClosing?.Invoke() ?? CloseChoice.Discard) switch
         {
-            CloseChoice.SaveFirst => await SaveThenReturnWhetherSavedAsync(),
+            CloseChoice.Export => await SaveThenReturnWhetherSavedAsync(),
             CloseChoice.Cancel => false,
             _ => true
         };
@@ -699,17 +699,17 @@ public sealed class MainViewModel : ObservableObject
                 data, target.Value.Path, target.Value.Sheet, ExportText.For(_settings)));
             // Every outcome but a refusal wrote the review somewhere, so only a refusal keeps the
             // work marked unsaved.
-            if (result.Outcome != AppendOutcome.Refused) HasUnsavedReview = false;
+            if (result.Outcome != AppendOutcome.RefusedLocked) HasUnsavedReview = false;
             StatusMessage = result.Outcome switch
             {
                 AppendOutcome.Appended => string.Format(Strings.Status_Appended, target.Value.Sheet, result.BackupPath),
-                AppendOutcome.AppendedNewSheet => string.Format(Strings.Status_AppendNewSheet, result.BackupPath),
-                AppendOutcome.WroteNewBook => string.Format(Strings.Status_AppendNewBook, result.WrittenPath),
-                AppendOutcome.Refused => result.Detail is null ? Strings.Status_AppendRefused : EngineText.Sentence(result.Detail),
+                AppendOutcome.FellBackNewSheet => string.Format(Strings.Status_AppendNewSheet, result.BackupPath),
+                AppendOutcome.FellBackNewBook => string.Format(Strings.Status_AppendNewBook, result.WrittenPath),
+                AppendOutcome.RefusedLocked => result.Detail is null ? Strings.Status_AppendRefused : EngineText.Sentence(result.Detail),
                 _ => result.Detail is null ? Strings.Status_AppendFinished : EngineText.Sentence(result.Detail),
             };
             Notify?.Invoke(StatusMessage);
-            if (result.Outcome is AppendOutcome.Appended or AppendOutcome.AppendedNewSheet or AppendOutcome.WroteNewBook)
+            if (result.Outcome is AppendOutcome.Appended or AppendOutcome.FellBackNewSheet or AppendOutcome.FellBackNewBook)
                 CountExport(fellBack: result.Outcome != AppendOutcome.Appended);
         }
         catch (Exception ex)
@@ -727,9 +727,8 @@ public sealed class MainViewModel : ObservableObject
     public Rating.RatingMoment RatingMomentNow(bool fellBack = false) => new(
         StoreInstalled: Rating?.StoreInstalled == true,
         Busy: IsBusy,
-        HasUnsavedReview: HasUnsavedReview,
-        AnyDocumentNeedsReview: ProcessedDocuments.Any(d => d.ReviewFields.Any(f => f.NeedsReview)),
-        AnyDocumentFailed: ProcessedDocuments.Any(IsFailed),
+        UnderReview: HasUnsavedReview || ProcessedDocuments.Any(d => d.ReviewFields.Any(f => f.NeedsReview)),
+        FailedDocument: ProcessedDocuments.Any(IsFailed),
         FellBack: fellBack);
 
     /// <summary>Called by the window once the reviewer has left the Batch tab.</summary>
@@ -827,13 +826,13 @@ public sealed class MainViewModel : ObservableObject
                     .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))
                     results.AddRange(PhotoSet.Group(
                         folder.OrderBy(f => f, StringComparer.OrdinalIgnoreCase), PhotoSetFolder,
-                        ordered: true));
+                        orderPhotosByName: true));
             else
                 loose.AddRange(Expand(path));
         }
         // Loose files from every path given are grouped together in one call, so photos dropped
         // together can form a set; only these follow OrderPhotosByName.
-        results.AddRange(PhotoSet.Group(loose, PhotoSetFolder, ordered: OrderPhotosByName));
+        results.AddRange(PhotoSet.Group(loose, PhotoSetFolder, orderPhotosByName: OrderPhotosByName));
         return results;
     }
 }

@@ -54,7 +54,7 @@ public static class XlsxExporter
         ws.Columns().AdjustToContents();
     }
 
-    private static void SetTyped(IXLCell cell, string column, string raw)
+    internal static void SetTyped(IXLCell cell, string column, string raw)
     {
         // Blank cells stay empty instead of being parsed.
         if (raw.Length == 0) { cell.Value = ""; return; }

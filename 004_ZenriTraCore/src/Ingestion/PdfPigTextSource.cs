@@ -21,7 +21,7 @@ public sealed class PdfPigTextSource : ITextSource
             foreach (var w in words)
             {
                 var bb = w.BoundingBox;
-                lines.Add(new TextLine(p, bb.Left, bb.Bottom, bb.Right - bb.Left, bb.Top - bb.Bottom, w.Text));
+                lines.Add(new TextLine(p, bb.Left, bb.Bottom, bb.Right - bb.Left, bb.Top - bb.Bottom, w.Text, 1.0));
                 // Words on a page are counted with one separator between them, so two words of 3
                 // and 4 characters add 8.
                 totalChars += w.Text.Length + (first ? 0 : 1);

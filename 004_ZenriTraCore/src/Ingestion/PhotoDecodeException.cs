@@ -10,4 +10,8 @@ public sealed class PhotoDecodeException : Exception
     /// </summary>
     public string FileName { get; }
     public InputKind Kind { get; }
+
+    public PhotoDecodeException(string fileName, InputKind kind, string? reason)
+        : base(reason is null ? $"Could not decode {fileName}." : $"Could not decode {fileName} ({reason}).")
+        => (FileName, Kind) = (fileName, kind);
 }

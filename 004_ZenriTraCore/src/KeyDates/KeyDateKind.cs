@@ -18,4 +18,5 @@ public enum NoNoticeDateReason
     NoNoticeDays,
     NoticeDaysUnreadable,
     NoEndDate,
+    EndDateUnreadable,
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace ZenriTra.Core.KeyDates;
 
-public enum KeyDateKind { Start, End, NoticeBy, PaymentDue }
-
 public sealed record KeyDate(
     string ContractId, string ContractReference, string SourceFile,
     KeyDateKind Kind, DateOnly Date, bool IsConfirmed, bool IsCalculated,
@@ -29,7 +27,7 @@ public sealed class KeyDateConfirmation
     /// </summary>
     public static KeyDateConfirmation Default { get; } = new(
         f => f.Confidence == Confidence.High,
-        p => p.Origin == PaymentOrigin.Manual || (p.Origin == PaymentOrigin.Ocr && p.Confidence == Confidence.High));
+        p => p.Origin == PaymentOrigin.Manual || (p.Origin == PaymentOrigin.Extracted && p.Confidence == Confidence.High));
 }
 
 /// <summary>

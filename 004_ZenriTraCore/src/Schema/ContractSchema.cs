@@ -1,6 +1,3 @@
-using ZenriTra.Core.V2.Execution;
-using ZenriTra.Core.V2.Readers;
-using ZenriTra.Core.V2.Tabular;
 
 namespace ZenriTra.Core.Schema;
 

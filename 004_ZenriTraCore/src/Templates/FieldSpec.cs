@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZenriTra.Core.Documents;
 
 namespace ZenriTra.Core.Templates;
 
