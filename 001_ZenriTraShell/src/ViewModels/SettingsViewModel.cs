@@ -56,6 +56,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         PurchaseCommand = new RelayCommand(() => _ = PurchaseAsync());
         RestoreCommand = new RelayCommand(() => _ = RestoreAsync());
         UnlockKeyCommand = new RelayCommand(() => _ = UnlockKeyAsync());
+        DownloadPackCommand = new RelayCommand(() => _ = DownloadPackAsync());
+        RemovePackCommand = new RelayCommand(RemovePack);
 
         Language = new LanguageChoiceViewModel(
             () => _settings.InterfaceLanguage,
