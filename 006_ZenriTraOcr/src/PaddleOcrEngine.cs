@@ -78,7 +78,7 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
         foreach (RasterPage raw in PageRasterizer.RenderRaw(pdfPath, PageRasterizer.OcrScale))
         {
             // A vertical page is read in both rotations, and the one with the higher total
-            // confidence is kept. Its boxes are then mapped back into the original raster.
+            // confidence is kept. Its boxes stay in the upright frame.
             if (Preprocessing.DetectAxis(raw.Rgb, raw.Width, raw.Height) == PageAxis.Vertical)
             {
                 var best = new List<(Box, string, double)>();
@@ -106,14 +106,11 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
                         + string.Join("  ", considered.Select(s => $"{(int)s.Item1}: {s.Item2} lines conf {s.Item3:F1}"))
                         + $"  -> chose {(int)bestOrientation}");
                 }
+                // The boxes stay in the upright frame, where a row reads left to right as the
+                // template extractor needs it; a quarter turn swaps the sides, so that frame's
+                // height is raw.Width. Scale 4.2 must match the OcrScale the pages were rendered at.
                 foreach (var (box, text, conf) in best)
-                {
-                    var (rx, ry, rw, rh) = Preprocessing.MapBoxBack(
-                        box.X, box.Y, box.W, box.H, bestOrientation, raw.Width, raw.Height);
-                    // The boxes are now in the raw frame, so the flip uses raw.Height. Scale 4.2
-                    // must match the OcrScale the pages were rendered at.
-                    Emit(lines, raw.PageNumber, new Box(rx, ry, rw, rh), text, conf, raw.Height, 4.2);
-                }
+                    Emit(lines, raw.PageNumber, box, text, conf, raw.Width, 4.2);
                 continue;
             }
 
