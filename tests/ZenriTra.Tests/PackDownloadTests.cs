@@ -1,0 +1,121 @@
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using ZenriTra.Core;
+using ZenriTra.Packs;
+using ZenriTra.Shell;
+using ZenriTra.Shell.Licensing;
+using ZenriTra.Shell.Settings;
+using ZenriTra.Shell.ViewModels;
+using ZenriTra.Stubs;
+
+namespace ZenriTra.Tests;
+
+internal static class TestHome
+{
+    /// <summary>The user's data folder (ShellPaths.Root) points into a temp folder of the tests' own.</summary>
+    [ModuleInitializer]
+    internal static void Redirect() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("zenritra-home-").FullName);
+}
+
+/// <summary>The engine pack downloaded from the stand-in host on 127.0.0.1.</summary>
+public class PackDownloadTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("zenritra-packs-").FullName;
+    private readonly byte[] _pack = RandomNumberGenerator.GetBytes(300_000);
+    private readonly PackServer _server;
+
+    public PackDownloadTests()
+    {
+        var file = Path.Combine(_dir, "high-accuracy.bin");
+        File.WriteAllBytes(file, _pack);
+        _server = new PackServer(file);
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private PackEntry Entry(long? size = null, string? sha256 = null, string? url = null) =>
+        new("high-accuracy", "High-accuracy scan engine", "1.0", size ?? _pack.Length,
+            sha256 ?? Convert.ToHexString(SHA256.HashData(_pack)), url ?? _server.Url);
+
+    [Fact]
+    public async Task A_pack_installs_and_a_partial_download_resumes()
+    {
+        var root = Path.Combine(_dir, "fresh");
+        var fresh = await new PackDownloader().InstallAsync(Entry(), root);
+        Assert.Equal(PackInstallOutcome.Installed, fresh.Outcome);
+        Assert.Equal(_pack, File.ReadAllBytes(fresh.InstalledPath!));
+
+        // A third staged already: only the rest is fetched, and the whole checks out.
+        root = Path.Combine(_dir, "resumed");
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "high-accuracy.part"), _pack[..100_000]);
+        var resumed = await new PackDownloader().InstallAsync(Entry(), root);
+        Assert.Equal(PackInstallOutcome.Installed, resumed.Outcome);
+        Assert.Equal(_pack.Length - 100_000, resumed.BytesDownloadedThisRun);
+        Assert.Equal(_pack, File.ReadAllBytes(resumed.InstalledPath!));
+        Assert.False(File.Exists(Path.Combine(root, "high-accuracy.part")));
+    }
+
+    [Fact]
+    public async Task A_wrong_checksum_a_wrong_size_and_a_host_that_is_down_install_nothing()
+    {
+        var root = Path.Combine(_dir, "refused");
+        var bad = await new PackDownloader().InstallAsync(Entry(sha256: new string('0', 64)), root);
+        Assert.Equal(PackInstallOutcome.ChecksumFailed, bad.Outcome);
+        Assert.Empty(Directory.GetFiles(root));
+
+        var size = await new PackDownloader().InstallAsync(Entry(size: _pack.Length + 1), root);
+        Assert.Equal(PackInstallOutcome.SizeMismatch, size.Outcome);
+        Assert.Empty(Directory.GetFiles(root));
+
+        // A port that was free a moment ago and has nothing listening on it now.
+        var closed = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var down = await new PackDownloader().InstallAsync(Entry(url: $"http://127.0.0.1:{port}/high-accuracy.pack"), root);
+        Assert.Equal(PackInstallOutcome.NetworkFailed, down.Outcome);
+        Assert.False(PackDownloader.IsInstalled(root, Entry()));
+    }
+
+    [Fact]
+    public async Task Settings_downloads_the_offered_pack_and_removes_it_again()
+    {
+        var catalogue = Path.Combine(_dir, "packs.json");
+        var e = Entry();
+        File.WriteAllText(catalogue, $$"""
+            [{ "id": "{{e.Id}}", "displayName": "{{e.DisplayName}}", "version": "1.0", "sizeBytes": {{e.SizeBytes}}, "sha256": "{{e.Sha256}}", "url": "{{e.Url}}" }]
+            """);
+        var settings = new AppSettings { ScanEnginePreference = ScanEnginePreference.ForceHighAccuracyPack };
+        var store = new SettingsStore(Path.Combine(_dir, "settings.json"));
+        Assert.True(store.Save(settings));
+        var vm = new SettingsViewModel(store, new TrialLicenseGate(true), () => PackCatalog.Load(catalogue));
+        var about = new AboutViewModel(new TrialLicenseGate(true), settings);
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, a) => raised.Add(a.PropertyName);
+        var available = vm.PackCaption;
+        var bundled = vm.EngineCaption;
+        Assert.StartsWith(Strings.About_EngineBundled, about.EngineLine);
+
+        await vm.DownloadPackAsync();
+        Assert.True(File.Exists(Path.Combine(ShellPaths.PacksRoot, "high-accuracy.pack")));
+        Assert.NotEqual(available, vm.PackCaption);
+        Assert.Equal(vm.PackCaption, vm.StatusMessage);
+        Assert.NotEqual(bundled, vm.EngineCaption);
+        Assert.StartsWith(Strings.About_EngineHighAccuracy, about.EngineLine);
+        Assert.Contains(nameof(vm.PackCaption), raised);
+        Assert.Contains(nameof(vm.EngineCaption), raised);
+
+        vm.RemovePackCommand.Execute(null);
+        Assert.False(File.Exists(Path.Combine(ShellPaths.PacksRoot, "high-accuracy.pack")));
+        Assert.Equal(available, vm.PackCaption);
+        Assert.Equal(bundled, vm.EngineCaption);
+        Assert.StartsWith(Strings.About_EngineBundled, about.EngineLine);
+    }
+}
