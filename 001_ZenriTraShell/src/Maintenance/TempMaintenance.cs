@@ -43,13 +43,13 @@ public static class TempMaintenance
     /// <summary>How long a file may sit untouched before a startup sweep removes it. A day is too short: a laptop closed over a weekend is still a past session.</summary>
     public const int StaleAfterDays = 7;
 
-    /// <summary>Startup's sweep: stale staging files and stale journals, bar the current journal.</summary>
+    /// <summary>Startup's sweep: stale staging files and stale journals, bar the current journal and the inputs it still reads.</summary>
     public static SweepResult SweepOnStartup(DateTime now) =>
         SweepOnStartup(ShellPaths.TempDir, ShellPaths.JournalsDir, ShellPaths.CurrentJournal, now);
 
     /// <summary>The folders and <paramref name="currentJournal"/> are passed in rather than read from <see cref="ShellPaths"/> so the sweep can be exercised against scratch folders instead of real data.</summary>
     internal static SweepResult SweepOnStartup(string tempDir, string journalsDir, string currentJournal, DateTime now) =>
-        Delete(Stale(tempDir, now), Stale(journalsDir, now, currentJournal));
+        Delete(Stale(tempDir, now), Stale(journalsDir, now, currentJournal).Where(NotNeededBy(currentJournal)));
 
     /// <summary>The editor's button.</summary>
     public static SweepResult ClearNow(bool keepResumableJournal) =>
@@ -66,7 +66,18 @@ public static class TempMaintenance
         bool keepResumableJournal) =>
         Delete(
             All(tempDir),
-            keepResumableJournal ? All(journalsDir, currentJournal) : All(journalsDir));
+            keepResumableJournal ? All(journalsDir, currentJournal).Where(NotNeededBy(currentJournal)) : All(journalsDir));
+
+    /// <summary>
+    /// The current journal's inputs that sit among the journals, such as the photo-set manifests
+    /// written beside it, stay with it: resuming reads them again.
+    /// </summary>
+    private static Func<FileInfo, bool> NotNeededBy(string currentJournal)
+    {
+        var inputs = (Core.Batch.BatchJournal.Open(currentJournal)?.Inputs ?? [])
+            .Select(Path.GetFullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return f => !inputs.Contains(f.FullName);
+    }
 
     private static IEnumerable<FileInfo> All(string dir, string? keep = null)
     {
