@@ -176,8 +176,8 @@ public static class AppendExporter
 
     private static void SetTyped(IXLCell cell, string column, string raw)
     {
-        // Empty input is written as an empty string so that no date or number default appears.
-        if (raw.Length == 0) { cell.Value = ""; return; }   // empty stays a blank cell, not a default
+        // Empty input is written as a blank cell so that no date or number default appears.
+        if (raw.Length == 0) { cell.Value = Blank.Value; return; }   // empty stays a blank cell, not a default
         // Dates must be exactly yyyy-MM-dd, and numbers use the invariant culture; any other form
         // is kept as text rather than rejected.
         if (ContractSchema.DateColumns.Contains(column) &&

@@ -6,7 +6,8 @@ namespace ZenriTra.Core.Export;
 
 /// <summary>
 /// A batch as the exporters read it: contract, payment and key-date rows keyed by the canonical
-/// columns of <see cref="ContractSchema"/>. Contract ids are C0001, C0002… in batch order.
+/// columns of <see cref="ContractSchema"/>. Contract ids are C0001, C0002… in batch order. Key
+/// dates are the confirmed ones only, as in the calendar.
 /// </summary>
 public sealed record BatchDataset(
     IReadOnlyList<DocumentResult> Results,
@@ -18,7 +19,7 @@ public sealed record BatchDataset(
     {
         var contracts = results.Select((doc, i) => ContractSchema.ToContractRow(doc, ContractId(i), doc.RedFlags)).ToList();
         var payments = results.SelectMany((doc, i) => doc.Payments.Select(p => PaymentRowOf(ContractId(i), p))).ToList();
-        var keyDates = KeyDateCalculator.ForBatch(results, confirmation).Select(KeyDateRowOf).ToList();
+        var keyDates = KeyDateCalculator.ForBatch(results, confirmation).Where(d => d.IsConfirmed).Select(KeyDateRowOf).ToList();
         return new BatchDataset(results, contracts, payments, keyDates);
     }
 

@@ -11,9 +11,13 @@ public static class CsvExporter
 {
     public static void Write(BatchDataset data, string folder, ExportLabels labels)
     {
-        WriteTable(Path.Combine(folder, "contracts.csv"), ContractSchema.Columns, data.Contracts, labels);
-        WriteTable(Path.Combine(folder, "payments.csv"), ContractSchema.PaymentColumns, data.Payments, labels);
-        WriteTable(Path.Combine(folder, "key-dates.csv"), ContractSchema.KeyDateColumns, data.KeyDates, labels);
+        string contracts = Path.Combine(folder, "contracts.csv"), payments = Path.Combine(folder, "payments.csv"),
+            keyDates = Path.Combine(folder, "key-dates.csv");
+        // All three are checked before the first is written, so a blocked one leaves none half done.
+        ExportGuard.EnsureAllWritable(new[] { contracts, payments, keyDates });
+        WriteTable(contracts, ContractSchema.Columns, data.Contracts, labels);
+        WriteTable(payments, ContractSchema.PaymentColumns, data.Payments, labels);
+        WriteTable(keyDates, ContractSchema.KeyDateColumns, data.KeyDates, labels);
     }
 
     internal static void WriteTable(string path, IReadOnlyList<string> columns,

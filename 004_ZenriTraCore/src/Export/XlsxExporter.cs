@@ -57,7 +57,7 @@ public static class XlsxExporter
     internal static void SetTyped(IXLCell cell, string column, string raw)
     {
         // Blank cells stay empty instead of being parsed.
-        if (raw.Length == 0) { cell.Value = ""; return; }
+        if (raw.Length == 0) { cell.Value = Blank.Value; return; }
 
         if (ContractSchema.DateColumns.Contains(column)
             && DateTime.TryParseExact(raw, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
