@@ -32,10 +32,10 @@ public static class KeyDateCalculator
         var end = doc.Field("end_date");
         var days = doc.Field("renewal_notice_days");
 
-        // A missing or unreadable end date gives NoEndDate when the notice-days field is absent or
-        // has no value, and EndDateUnreadable otherwise.
+        // An end date that is absent or empty gives NoEndDate; one that is there but does not read
+        // as a date gives EndDateUnreadable.
         if (end is null || !TryDate(end.Value, out var endDate))
-            noNotice = (days is null || days.Value is null) ? NoNoticeDateReason.NoEndDate : NoNoticeDateReason.EndDateUnreadable;
+            noNotice = string.IsNullOrWhiteSpace(end?.Value) ? NoNoticeDateReason.NoEndDate : NoNoticeDateReason.EndDateUnreadable;
         else if (days is null || string.IsNullOrWhiteSpace(days.Value))
             noNotice = NoNoticeDateReason.NoNoticeDays;
         else if (!TryWholeDays(days.Value, out var n))
