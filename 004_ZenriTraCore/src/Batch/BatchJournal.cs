@@ -77,14 +77,23 @@ public sealed class BatchJournal
         if (manifest?.Inputs is null) return null; // corrupt header — cannot resume safely
 
         var completed = new Dictionary<string, DocumentResult>();
+        var torn = false;
         for (var i = 1; i < lines.Length; i++)
         {
             if (string.IsNullOrWhiteSpace(lines[i])) continue;
             var rec = TryParse(lines[i]);
-            if (rec?.Source is null || rec.Result is null) continue; // torn final line: ignore
+            torn = rec?.Source is null || rec.Result is null;
+            if (torn) continue; // torn final line: ignore
             // A later line for the same source replaces an earlier one, so the last recorded
             // result wins.
             completed[rec.Source] = rec.Result;
+        }
+        // A torn final line is ended here, so the next record starts on a line of its own instead
+        // of being glued onto the torn one and lost on the next open.
+        if (torn)
+        {
+            try { File.AppendAllText(path, Environment.NewLine, Encoding.UTF8); }
+            catch (IOException) { }
         }
         // An old manifest without CreatedUtc gets the open time instead.
         return new BatchJournal(path, manifest.CreatedUtc ?? DateTime.UtcNow,
