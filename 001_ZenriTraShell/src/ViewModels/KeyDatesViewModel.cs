@@ -223,6 +223,7 @@ public sealed class KeyDatesViewModel : ObservableObject
         NoNoticeDateReason.NoNoticeDays => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoNoticeDays, c.ContractReference),
         NoNoticeDateReason.NoticeDaysUnreadable => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoticeUnreadable, c.ContractReference),
         NoNoticeDateReason.NoEndDate => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoEndDate, c.ContractReference),
+        NoNoticeDateReason.EndDateUnreadable => string.Format(CultureInfo.CurrentCulture, Strings.KeyDates_NoEndDate, c.ContractReference),
         _ => null,
     };
 
