@@ -28,6 +28,15 @@ public sealed class DocumentViewModel : ObservableObject
         ReviewFields = new ObservableCollection<FieldViewModel>(
             Fields.Where(f => !ContractSchema.IsInternal(f.Name)));
         Payments = new ObservableCollection<PaymentRowViewModel>(result.Payments.Select(p => new PaymentRowViewModel(p)));
+        // A payment row added, removed or edited is review work as much as a field is, so it
+        // marks the review unsaved too.
+        foreach (var row in Payments) row.PropertyChanged += (_, _) => ReviewEdited?.Invoke(this, EventArgs.Empty);
+        Payments.CollectionChanged += (_, e) =>
+        {
+            if (e.NewItems is not null)
+                foreach (PaymentRowViewModel row in e.NewItems) row.PropertyChanged += (_, _) => ReviewEdited?.Invoke(this, EventArgs.Empty);
+            ReviewEdited?.Invoke(this, EventArgs.Empty);
+        };
         IsProcessed = true;
         foreach (var field in Fields)
         {
