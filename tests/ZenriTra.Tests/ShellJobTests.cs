@@ -180,6 +180,7 @@ public class ShellJobTests
 
         var doc = vm.Documents.Single(d => d.SourceFile == SpecimenSet.Expected[0].FileName);
         var start = doc.ReviewFields.Single(f => f.Name == "start_date");
+        vm.ApplySettings(vm.Settings); // the display format is process-wide; take this window's again, as after Settings closes
         Assert.Equal("01/04/2026", start.DisplayValue);
         start.DisplayValue = "15/04/2026";
         Assert.Equal("2026-04-15", start.Value);
