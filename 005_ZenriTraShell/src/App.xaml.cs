@@ -181,10 +181,12 @@ public partial class App : System.Windows.Application
             ? ShellPaths.ActiveModelsDir
             : ShellPaths.ResolveModelsDir(new[] { modelsDir });
         IOcrEngine? ocr = resolved == null ? null
-            : new PaddleOcrEngine(resolved, settings.CpuUse == CpuUse.Low);
+            : new PaddleOcrEngine(resolved, settings.CpuUse == CpuUse.SingleCore);
         var engine = new ZenriTraEngine(ocr: ocr);
         // The WPF host plugs in WIC once at start-up: the core never names WPF.
         PageRasterizer.ImageDecoder ??= new WicImageDecoder();
+        // PDF pages come from the renderer this process's architecture keeps.
+        PageRasterizer.Source = WindowsPdfPageSource.ForThisProcess();
 
         var vm = new MainViewModel(
             engine.Process,
@@ -248,8 +250,8 @@ public partial class App : System.Windows.Application
                 MessageBoxResult.Cancel) switch
         {
             MessageBoxResult.Yes => CloseChoice.Export,
-            MessageBoxResult.No => CloseChoice.Close,
-            _ => CloseChoice.Stay,
+            MessageBoxResult.No => CloseChoice.Discard,
+            _ => CloseChoice.Cancel,
         };
     }
 

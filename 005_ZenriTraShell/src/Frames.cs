@@ -36,7 +36,7 @@ internal static class Frames
         var specimen = Path.Combine(outDir, "specimen");
         var (inputs, placed) = SpecimenSet.Write(specimen);
         var scratch = ShellPaths.HarnessScratch("frames") + ".jsonl";
-        var vm = new MainViewModel(new ZenriTraEngine(), new TrialLicenseGate(false), scratch);
+        var vm = new MainViewModel(new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch);
         var notes = new List<string>();
         vm.Notify = notes.Add;
         var window = new MainWindow { DataContext = vm };
@@ -61,7 +61,7 @@ internal static class Frames
 
         var neutral = SpecimenSet.WriteNeutral(Path.Combine(outDir, "specimen-neutral")).Item1;
         var neutralScratch = ShellPaths.HarnessScratch("frames-n") + ".jsonl";
-        var neutralVm = new MainViewModel(new ZenriTraEngine(), new TrialLicenseGate(false), neutralScratch)
+        var neutralVm = new MainViewModel(new ZenriTraEngine().Process, new TrialLicenseGate(false), neutralScratch)
         {
             Notify = notes.Add,
         };
@@ -129,8 +129,7 @@ internal static class Frames
         var settingsWindow = new SettingsWindow(new SettingsViewModel(
             new SettingsStore(settingsScratch),
             settingsGate,
-            catalog: () => null,
-            isTesseractAvailable: () => false));
+            catalog: () => null));
         SaveAt((FrameworkElement)settingsWindow.Content,
             Path.Combine(outDir, "06-settings.png"), 720, 640);
         summary.AppendLine("06-settings.png         A6.8 Settings: dates, export defaults, CPU use and " +
@@ -159,7 +158,7 @@ internal static class Frames
 
         var scratch5 = ShellPaths.HarnessScratch("frames-q") + ".jsonl";
         var batchVm = new MainViewModel(
-            new ZenriTraEngine(), new TrialLicenseGate(false), scratch5)
+            new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch5)
         { Notify = notes.Add };
         var batchWindow = new MainWindow { DataContext = batchVm };
         var batchRoot = (FrameworkElement)batchWindow.Content;
@@ -200,7 +199,7 @@ internal static class Frames
         var flaggedFile = SpecimenSet.WriteNeutralMissingTenant(Path.Combine(outDir, "store-flagged"), "lease-suite-17.pdf");
         var scratch7 = ShellPaths.HarnessScratch("frames-f") + ".jsonl";
         var flaggedVm = new MainViewModel(
-            new ZenriTraEngine(), new TrialLicenseGate(false), scratch7)
+            new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch7)
         { Notify = notes.Add };
         var flaggedWindow = new MainWindow { DataContext = flaggedVm };
         var flaggedRoot = (FrameworkElement)flaggedWindow.Content;
@@ -220,7 +219,7 @@ internal static class Frames
         var settingsDemoScratch = ShellPaths.HarnessScratch("frames-settings-s") + ".json";
         var settingsDemoRoot = (FrameworkElement)new SettingsWindow(new SettingsViewModel(
             new SettingsStore(settingsDemoScratch), new TrialLicenseGate(false),
-            catalog: () => null, isTesseractAvailable: () => false)).Content;
+            catalog: () => null)).Content;
         settingsDemoRoot.LayoutTransform = new ScaleTransform(1.6, 1.6);
         SaveAt(settingsDemoRoot, Path.Combine(outDir, "14-store-settings.png"), width, height, scale);
         summary.AppendLine("14-store-settings.png   STORE: Settings at 1.6x, purchased state: dates, exports, processor use");
@@ -241,7 +240,7 @@ internal static class Frames
             File.Copy(arabicSource, arabicSheet, overwrite: true);
             var scratch6 = ShellPaths.HarnessScratch("frames-a") + ".jsonl";
             var arabicVm = new MainViewModel(
-                new ZenriTraEngine(), new TrialLicenseGate(false), scratch6)
+                new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch6)
             {
                 Notify = notes.Add,
             };

@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
-using ZenriTra.Core.Licensing;
-using ZenriTra.Presentation.Activation;
 using ZenriTra.Shell.Licensing;
 using ZenriTra.Shell.ViewModels;
 using Microsoft.Win32;

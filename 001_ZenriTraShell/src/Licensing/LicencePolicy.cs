@@ -26,6 +26,9 @@ public static class LicencePolicy
         Unreadable,
 
         AppStore,
+
+        /// <summary>The store could not be asked at all: no service, or the call threw.</summary>
+        Failed,
     }
 
     /// <summary>Reads the environment variable: true forces the trial, false forces a full install.</summary>
