@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using ZenriTra.Core;
 using ZenriTra.Packs;
@@ -11,15 +10,11 @@ using ZenriTra.Stubs;
 
 namespace ZenriTra.Tests;
 
-internal static class TestHome
-{
-    /// <summary>The user's data folder (ShellPaths.Root) points into a temp folder of the tests' own.</summary>
-    [ModuleInitializer]
-    internal static void Redirect() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("zenritra-home-").FullName);
-}
-
-/// <summary>The engine pack downloaded from the stand-in host on 127.0.0.1.</summary>
+/// <summary>
+/// The engine pack downloaded from the stand-in host on 127.0.0.1. In the Shell collection, since
+/// Settings installs into the shared per-user packs folder that the other Shell tests read.
+/// </summary>
+[Collection("Shell")]
 public class PackDownloadTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("zenritra-packs-").FullName;
