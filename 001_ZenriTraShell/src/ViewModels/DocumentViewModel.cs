@@ -30,12 +30,12 @@ public sealed class DocumentViewModel : ObservableObject
         Payments = new ObservableCollection<PaymentRowViewModel>(result.Payments.Select(p => new PaymentRowViewModel(p)));
         // A payment row added, removed or edited is review work as much as a field is, so it
         // marks the review unsaved too.
-        foreach (var row in Payments) row.PropertyChanged += (_, _) => ReviewEdited?.Invoke(this, EventArgs.Empty);
+        void Edited() => ReviewEdited?.Invoke(this, EventArgs.Empty);
+        foreach (var row in Payments) row.PropertyChanged += (_, _) => Edited();
         Payments.CollectionChanged += (_, e) =>
         {
-            if (e.NewItems is not null)
-                foreach (PaymentRowViewModel row in e.NewItems) row.PropertyChanged += (_, _) => ReviewEdited?.Invoke(this, EventArgs.Empty);
-            ReviewEdited?.Invoke(this, EventArgs.Empty);
+            foreach (PaymentRowViewModel row in e.NewItems ?? Array.Empty<PaymentRowViewModel>()) row.PropertyChanged += (_, _) => Edited();
+            Edited();
         };
         IsProcessed = true;
         foreach (var field in Fields)
