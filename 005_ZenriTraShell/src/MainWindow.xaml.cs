@@ -138,9 +138,10 @@ public partial class MainWindow : Window
         if (await _vm.RequestCloseAsync())
         {
             // Close is called again rather than changing e.Cancel, which no longer counts after
-            // the await.
+            // the await. It is posted, because the answer may already be in while this Closing
+            // event is still running, and a window refuses Close inside its own Closing.
             _closeApproved = true;  // the next Close runs past this handler
-            Close();
+            Dispatcher.BeginInvoke(new Action(Close));
         }
     }
 

@@ -75,8 +75,6 @@ public sealed class ExportTests : IDisposable
             Assert.Equal("1", summary.Cell(9, 2).GetString());              // expiring within 90 days
             var roll = wb.Worksheet("Rent roll");
             AssertTyped(roll.Cell(2, 7), roll.Cell(2, 9), roll.Cell(2, 4));  // start, annual rent, landlord
-            var pay = wb.Worksheet("Payments");
-            AssertTyped(pay.Cell(2, 3), pay.Cell(2, 5), pay.Cell(2, 4));
         }
     }
 

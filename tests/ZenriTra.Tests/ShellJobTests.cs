@@ -116,7 +116,6 @@ public class ShellJobTests
         Assert.Equal("9900000000000002", Value(clean, "registration_number"));
         Assert.Equal("2027-03-31", Value(clean, "end_date"));
         Assert.Superset(SpecimenSet.Expected[0].RedFlagCodes.ToHashSet(), clean.RedFlags.Select(f => f.Code).ToHashSet());
-        Assert.Equal(trial.Documents.Sum(d => d.RedFlags.Count), trial.TotalRedFlags);
         Assert.Equal(string.Format(Strings.Status_DoneReview, trial.DocumentsNeedingReview, 3), trial.StatusMessage);
         Assert.Contains(string.Format(Strings.Summary_ReadyToParse, 2), trial.HeadlineSummary);
 

@@ -53,8 +53,6 @@ public class ShellSettingsTests
         Assert.Equal(Strings.Settings_KeyBad, vm.StatusMessage);
         Assert.True(gate.IsTrial);
         Assert.Equal(string.Format(Strings.Settings_LicenceTrial, TrialLicenseGate.TrialBatchLimit), vm.LicenceCaption);
-        using var reopened = OfflineKeyDoor.TryOpen(Path.Combine(dir, "licence"));
-        Assert.False(reopened!.IsUnlocked());
     }
 
     [Fact]

@@ -162,10 +162,10 @@ public static class RentRollReport
             ws.Cell(1, c + 1).Style.Font.Bold = true;
         }
 
-        // Payment values are typed as in the table export.
+        // Payment values are written as text, unlike in the table export.
         for (var i = 0; i < data.Payments.Count; i++)
             for (var c = 0; c < columns.Count; c++)
-                XlsxExporter.SetTyped(ws.Cell(i + 2, c + 1), columns[c], Get(data.Payments[i], columns[c]));
+                ws.Cell(i + 2, c + 1).Value = Get(data.Payments[i], columns[c]);
 
         ws.SheetView.FreezeRows(1);
         ws.Columns().AdjustToContents();
