@@ -46,17 +46,23 @@ public sealed class PackDownloader
     public static string InstalledPath(string packsRoot, PackEntry pack) =>
         Path.Combine(packsRoot, pack.Id + ".pack");
 
+    /// <summary>The folder of its own that an installed pack, a zip archive of a models folder,
+    /// is unpacked into.</summary>
+    public static string UnpackedDir(string packsRoot, PackEntry pack) =>
+        Path.Combine(packsRoot, pack.Id);
+
     static string PartialPath(string packsRoot, PackEntry pack) =>
         Path.Combine(packsRoot, pack.Id + ".part");
 
     public static bool IsInstalled(string packsRoot, PackEntry pack) =>
         File.Exists(InstalledPath(packsRoot, pack));
 
-    /// <summary>Deletes the installed pack file and any partial download (B3.4).</summary>
+    /// <summary>Deletes the installed pack file, its unpacked folder and any partial download (B3.4).</summary>
     public static void Remove(string packsRoot, PackEntry pack)
     {
         foreach (var p in new[] { InstalledPath(packsRoot, pack), PartialPath(packsRoot, pack) })
             if (File.Exists(p)) File.Delete(p);
+        if (Directory.Exists(UnpackedDir(packsRoot, pack))) Directory.Delete(UnpackedDir(packsRoot, pack), true);
     }
 
     /// <summary>Bytes already staged for a cancelled download, for the UI to state honestly.</summary>

@@ -176,9 +176,10 @@ public partial class App : System.Windows.Application
         // Without a models folder there is no OCR engine, and text documents still process.
         var settings = SettingsStore.Default.Load();
         // A models folder given on the command line goes through the same resolution as the
-        // configured one; either can resolve to null, and then the engine runs without OCR.
+        // configured one, which is the pack's when the scan engine selector picks it; either can
+        // resolve to null, and then the engine runs without OCR.
         var resolved = modelsDir == null
-            ? ShellPaths.ActiveModelsDir
+            ? SettingsViewModel.ScanModelsDir(settings)
             : ShellPaths.ResolveModelsDir(new[] { modelsDir });
         IOcrEngine? ocr = resolved == null ? null
             : new PaddleOcrEngine(resolved, settings.CpuUse == CpuUse.SingleCore);

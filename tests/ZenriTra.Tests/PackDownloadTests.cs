@@ -1,6 +1,8 @@
+using System.IO.Compression;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using ZenriTra.Core;
+using ZenriTra.Ocr;
 using ZenriTra.Packs;
 using ZenriTra.Shell;
 using ZenriTra.Shell.Licensing;
@@ -80,10 +82,14 @@ public class PackDownloadTests : IDisposable
     }
 
     [Fact]
-    public async Task Settings_downloads_the_offered_pack_and_removes_it_again()
+    public async Task Settings_downloads_the_offered_pack_the_scans_read_with_it_and_removes_it_again()
     {
+        // The pack: the bundled models folder zipped.
+        var zip = Path.Combine(_dir, "high-accuracy.zip");
+        ZipFile.CreateFromDirectory(ShellPaths.BundledModelsDir, zip, CompressionLevel.NoCompression, false);
+        using var server = new PackServer(zip);
+        var e = Entry(new FileInfo(zip).Length, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))), server.Url);
         var catalogue = Path.Combine(_dir, "packs.json");
-        var e = Entry();
         File.WriteAllText(catalogue, $$"""
             [{ "id": "{{e.Id}}", "displayName": "{{e.DisplayName}}", "version": "1.0", "sizeBytes": {{e.SizeBytes}}, "sha256": "{{e.Sha256}}", "url": "{{e.Url}}" }]
             """);
@@ -107,10 +113,22 @@ public class PackDownloadTests : IDisposable
         Assert.Contains(nameof(vm.PackCaption), raised);
         Assert.Contains(nameof(vm.EngineCaption), raised);
 
+        // The next start builds its OCR engine on the pack's models, and the scan reads through it.
+        var packModels = SettingsViewModel.ScanModelsDir(store.Load(), () => PackCatalog.Load(catalogue));
+        Assert.Equal(Path.Combine(ShellPaths.PacksRoot, "high-accuracy"), packModels);
+        using (var ocr = new PaddleOcrEngine(packModels!))
+        {
+            var scan = new ZenriTraEngine(ocr: ocr).Process(Path.Combine(AppContext.BaseDirectory, "data", "specimen-scan.pdf"));
+            Assert.Equal(ExtractionRoute.Ocr, scan.Route);
+            Assert.Equal("9900000000000002", scan.Field("registration_number")?.Value);
+        }
+
         vm.RemovePackCommand.Execute(null);
         Assert.False(File.Exists(Path.Combine(ShellPaths.PacksRoot, "high-accuracy.pack")));
         Assert.Equal(available, vm.PackCaption);
         Assert.Equal(bundled, vm.EngineCaption);
         Assert.StartsWith(Strings.About_EngineBundled, about.EngineLine);
+        Assert.False(Directory.Exists(packModels));
+        Assert.Equal(ShellPaths.BundledModelsDir, SettingsViewModel.ScanModelsDir(store.Load(), () => PackCatalog.Load(catalogue)));
     }
 }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Linq;
 using ZenriTra.Core;
 using ZenriTra.Packs;
@@ -539,6 +540,25 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// is present but empty counts the same as no file at all.
     /// </summary>
     public static bool ShipsAPack => LoadShippedCatalog()?.Packs.Count > 0;
+
+    /// <summary>
+    /// The models folder scans are read with: the offered pack's, unpacked into its own folder
+    /// the first time, when the selector picks the high-accuracy engine as EngineCaption does;
+    /// otherwise, or when that folder holds no models, the active folder.
+    /// </summary>
+    public static string? ScanModelsDir(AppSettings settings, Func<PackCatalog?>? catalog = null)
+    {
+        var pack = (catalog ?? LoadShippedCatalog)()?.Packs.FirstOrDefault();
+        var installed = pack is not null && PackDownloader.IsInstalled(ShellPaths.PacksRoot, pack);
+        if (ScanEngineSelector.Select(installed, MachineCapability.Probe(), settings.ScanEnginePreference).Choice
+            != ScanEngineChoice.HighAccuracyPack)
+            return ShellPaths.ActiveModelsDir;
+
+        var unpacked = PackDownloader.UnpackedDir(ShellPaths.PacksRoot, pack!);
+        if (!Directory.Exists(unpacked))
+            ZipFile.ExtractToDirectory(PackDownloader.InstalledPath(ShellPaths.PacksRoot, pack!), unpacked);
+        return ShellPaths.ResolveModelsDir(unpacked, ShellPaths.ModelsDir, ShellPaths.BundledModelsDir);
+    }
 
     /// <summary>The one catalogue this build ships, or null when there is none.
     /// Never throws: a missing or unreadable file means no catalogue.</summary>
