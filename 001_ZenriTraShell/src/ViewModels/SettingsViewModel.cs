@@ -557,7 +557,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         var unpacked = PackDownloader.UnpackedDir(ShellPaths.PacksRoot, pack!);
         if (!Directory.Exists(unpacked))
             ZipFile.ExtractToDirectory(PackDownloader.InstalledPath(ShellPaths.PacksRoot, pack!), unpacked);
-        return ShellPaths.ResolveModelsDir(unpacked, ShellPaths.ModelsDir, ShellPaths.BundledModelsDir);
+        return ShellPaths.ResolveModelsDir(unpacked) ?? ShellPaths.ActiveModelsDir;
     }
 
     /// <summary>The one catalogue this build ships, or null when there is none.
