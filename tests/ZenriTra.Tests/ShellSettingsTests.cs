@@ -4,6 +4,7 @@ using ZenriTra.Core.Batch;
 using ZenriTra.Shell;
 using ZenriTra.Shell.Licensing;
 using ZenriTra.Shell.Maintenance;
+using ZenriTra.Shell.Rating;
 using ZenriTra.Shell.Settings;
 using ZenriTra.Shell.ViewModels;
 
@@ -53,6 +54,12 @@ public class ShellSettingsTests
         Assert.Equal(Strings.Settings_KeyBad, vm.StatusMessage);
         Assert.True(gate.IsTrial);
         Assert.Equal(string.Format(Strings.Settings_LicenceTrial, TrialLicenseGate.TrialBatchLimit), vm.LicenceCaption);
+
+        // The rating ledger shares the file, and leaves one that a hand edit broke as it is.
+        File.AppendAllText(store.Path, "}");
+        var edited = File.ReadAllText(store.Path);
+        Assert.False(new RatingStore(store.Path).Save(RatingState.Empty));
+        Assert.Equal(edited, File.ReadAllText(store.Path));
     }
 
     [Fact]

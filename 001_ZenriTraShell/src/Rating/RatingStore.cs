@@ -46,9 +46,10 @@ public sealed class RatingStore
     {
         try
         {
-            // An unreadable or non-object file is replaced by a new object, which drops whatever
-            // it held.
-            var root = ReadObject(Path) ?? new JsonObject();
+            // An existing file that cannot be read as an object is left as it is, since replacing
+            // it would drop the other preferences it holds.
+            var root = File.Exists(Path) ? ReadObject(Path) : new JsonObject();
+            if (root is null) return false;
             root[Node] = JsonSerializer.SerializeToNode(state.Sanitised());
             WriteReplacing(Path, root);
             return true;

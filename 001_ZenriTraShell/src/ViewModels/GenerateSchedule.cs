@@ -48,9 +48,9 @@ public static class GenerateSchedule
             }
             else
             {
-                // The even share is rounded to cents each time; with many rows a rounded-up share
-                // can leave the last row smaller, or below zero.
-                amount = Math.Round(total / count, 2, MidpointRounding.AwayFromZero);
+                // The even share is cut to cents, never rounded up, so the earlier rows cannot use
+                // more than the total and the last row is never zero or below.
+                amount = Math.Round(total / count, 2, MidpointRounding.ToZero);
                 assigned += amount;
             }
             // Each date is offset from the first rather than chained, so a 31 January start gives
