@@ -37,10 +37,9 @@ public sealed class PackDownloader
 
     public PackDownloader(HttpClient? http = null)
     {
-        _http = http ?? new HttpClient();
-        // This also overwrites the timeout of a caller-supplied client, and HttpClient throws if
-        // it has already sent a request.
-        _http.Timeout = TimeSpan.FromMinutes(30);
+        // Only a client of its own gets the long timeout; a caller's client may already have
+        // sent a request, after which HttpClient refuses the change.
+        _http = http ?? new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
     }
 
     public static string InstalledPath(string packsRoot, PackEntry pack) =>
@@ -85,11 +84,11 @@ public sealed class PackDownloader
             return new PackInstallResult(PackInstallOutcome.AlreadyInstalled, installed, 0, "already installed");
 
         var resumeFrom = File.Exists(partial) ? new FileInfo(partial).Length : 0L;
-        // A partial file longer than the pack would make the Range start past the end, so it is
-        // discarded and the download restarts.
-        if (resumeFrom > pack.SizeBytes)
+        // A partial file as long as the pack or longer would make the Range start at or past the
+        // end, which the server refuses, so it is discarded and the download restarts.
+        if (resumeFrom >= pack.SizeBytes)
         {
-            File.Delete(partial);     // a larger file than the pack is no partial
+            File.Delete(partial);     // a file the pack's size or larger is no partial
             resumeFrom = 0;
         }
 

@@ -57,6 +57,16 @@ public class PackDownloadTests : IDisposable
         Assert.Equal(_pack.Length - 100_000, resumed.BytesDownloadedThisRun);
         Assert.Equal(_pack, File.ReadAllBytes(resumed.InstalledPath!));
         Assert.False(File.Exists(Path.Combine(root, "high-accuracy.part")));
+
+        // The whole pack staged, as when hashing was cancelled, through a client already in use.
+        root = Path.Combine(_dir, "staged");
+        Directory.CreateDirectory(root);
+        File.WriteAllBytes(Path.Combine(root, "high-accuracy.part"), _pack);
+        using var shared = new HttpClient();
+        (await shared.GetAsync(_server.Url)).Dispose();
+        var staged = await new PackDownloader(shared).InstallAsync(Entry(), root);
+        Assert.Equal(PackInstallOutcome.Installed, staged.Outcome);
+        Assert.Equal(_pack, File.ReadAllBytes(staged.InstalledPath!));
     }
 
     [Fact]
