@@ -42,6 +42,12 @@ public sealed class BatchJournalTests : IDisposable
         var err = Assert.Single(results[1].RedFlags);
         Assert.Equal(("ERR", "Processing failed: InvalidDataException: bad xref"), (err.Code, err.Message));
         Assert.True(BatchJournal.Open(journalPath)!.IsComplete);
+
+        // A result for a source outside the inputs leaves the journal unfinished, so it resumes.
+        var half = BatchJournal.Create(journalPath, inputs.Take(2));
+        half.RecordItem(inputs[0], JournalItemStatus.Done, results[0]);
+        half.RecordItem(inputs[2], JournalItemStatus.Done, results[2]);
+        Assert.Equal([inputs[1]], BatchJournal.OpenOrCreate(journalPath, inputs.Take(2)).Remaining);
     }
 
     private sealed class SyncProgress(Action<BatchProgress> report) : IProgress<BatchProgress>

@@ -1,5 +1,8 @@
 using UglyToad.PdfPig.Writer;
 using ZenriTra.Core;
+using ZenriTra.Core.Extraction;
+using ZenriTra.Core.Normalization;
+using ZenriTra.Core.Templates;
 using ZenriTra.Shell;
 
 namespace ZenriTra.Tests;
@@ -108,6 +111,15 @@ public sealed class PackTests : IDisposable
             foreach (var pair in page.Want.Split(';').Select(p => p.Split('=')))
                 Assert.True(result.Field(pair[0])?.Value == pair[1], $"{page.Family} {pair[0]}: {result.Field(pair[0])?.Value}");
         }
+
+        // A whole figure grouped with periods; a pack that writes each shape on its field; two
+        // rents due the same day cover the same term.
+        Assert.Equal("1234567", Values.Amount("SAR 1.234.567"));
+        var pack = PackLoader.FromJson("""{"schemaVersion":1,"family":"x","displayName":"X","documentRole":"signed-agreement","fields":[{"name":"n","labels":["No"],"rule":"Inline","shape":"[0-9]+"}]}""");
+        Assert.Equal("[0-9]+", pack.Fields[0].ShapePattern);
+        PaymentRow Rent(int sequence, string due) => new(sequence, due, "500", null!, null!, null!, Confidence.High, "base_rent");
+        Assert.Equal(["2026-06-30", "2026-06-30", "2026-12-31"],
+            DerivedPeriods.Fill([Rent(1, "2026-01-01"), Rent(2, "2026-01-01"), Rent(3, "2026-07-01")], "2026-12-31").Select(p => p.CoveredTo));
     }
 
     [Fact]
@@ -129,6 +141,20 @@ public sealed class PackTests : IDisposable
         Assert.Equal("Suite 14", result.Field("unit_number")?.Value);
         Assert.Equal(7, result.Payments.Count);
         Assert.Equal(4, result.Payments.Count(p => p.ChargeType == "base_rent"));
+
+        // Two contracts of one form, a page apart: the later one is fenced off, with its currency
+        // and its payment schedule.
+        var ejar = FormPages[0];
+        var pages = new[] { "first", "annex", "second" }.Select(n => Path.Combine(_dir, n + ".pdf")).ToArray();
+        SpecimenPdf.Write(pages[0], ejar.Title, [.. ejar.Rows.Where(r => !r.Item1.StartsWith("Unit No") && !r.Item1.StartsWith("Rental Units"))
+            .Select(r => r.Item2.EndsWith(" SAR") ? (r.Item1, r.Item2[..^4]) : r)]);
+        SpecimenPdf.Write(pages[1], "Annex", [("Notes", "None")]);
+        SpecimenPdf.Write(pages[2], ejar.Title, ejar.Rows, null, ejar.Tables);
+        File.WriteAllBytes(path, PdfMerger.Merge(pages));
+        var fenced = _engine.Process(path);
+        Assert.Contains(fenced.RedFlags, f => f.Code == "RF23" && f.Message.Contains("pages 3 were excluded"));
+        Assert.Equal(("20123456789", null, null), (fenced.Field("registration_number")?.Value, fenced.Field("unit_number")?.Value, fenced.Field("currency")?.Value));
+        Assert.Empty(fenced.Payments);
     }
 
     [Fact]

@@ -45,10 +45,9 @@ public sealed class BatchJournal
     public IReadOnlyList<string> Remaining =>
         Inputs.Where(i => !_completed.ContainsKey(i)).ToList();
     /// <summary>
-    /// This is "&gt;=" rather than "==" because a journal may also record sources that are not in
-    /// Inputs.
+    /// Complete when every input has a result. Sources recorded outside Inputs do not count.
     /// </summary>
-    public bool IsComplete => _completed.Count >= Inputs.Count;
+    public bool IsComplete => Remaining.Count == 0;
 
     public static BatchJournal Create(string path, IEnumerable<string> inputs)
     {

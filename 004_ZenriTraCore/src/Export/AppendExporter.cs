@@ -79,9 +79,8 @@ public static class AppendExporter
         {
             // ClosedXML could not round-trip the target: put the backup back in place
             // and fall all the way back to a NEW WORKBOOK.
-            TryRestore(targetPath, backup);
             return FallbackNewBook(data, targetPath, backup, labels,
-                why: $"{ex.GetType().Name}: {ex.Message}");
+                why: $"{ex.GetType().Name}: {ex.Message}{TryRestore(targetPath, backup)}");
         }
     }
 
@@ -104,8 +103,7 @@ public static class AppendExporter
         {
             // The save may have partly written the target, so the backup is copied back before a
             // separate workbook is produced.
-            TryRestore(targetPath, backup);
-            return FallbackNewBook(data, targetPath, backup, labels, $"{why}; new-sheet also failed: {ex.Message}");
+            return FallbackNewBook(data, targetPath, backup, labels, $"{why}; new-sheet also failed: {ex.Message}{TryRestore(targetPath, backup)}");
         }
     }
 
@@ -215,8 +213,10 @@ public static class AppendExporter
         };
     }
 
-    private static void TryRestore(string target, string backup)
+    /// <summary>Copies the backup back over the target; a failure is returned as a clause for the Detail.</summary>
+    private static string TryRestore(string target, string backup)
     {
-        try { if (File.Exists(backup)) File.Copy(backup, target, overwrite: true); } catch { }
+        try { if (File.Exists(backup)) File.Copy(backup, target, overwrite: true); return ""; }
+        catch (Exception ex) { return $"; restoring the target from its backup also failed: {ex.Message}"; }
     }
 }

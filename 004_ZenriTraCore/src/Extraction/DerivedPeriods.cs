@@ -31,8 +31,11 @@ public static class DerivedPeriods
             if (row.CoveredFrom == null) { blankFrom[row.Sequence] = row.DueDate!; }
             // A stated end is kept as it is, while a blank start is still filled.
             if (row.CoveredTo != null) { continue; }
-            // The last rent runs to the contract end; with none stated its end stays blank.
-            var end = i + 1 < rents.Count ? DayBefore(rents[i + 1].DueDate!) : contractEndDate;
+            // A rent runs to the day before the next later due date, so rows due on the same day
+            // share their end. The last rent runs to the contract end; with none stated its end
+            // stays blank.
+            var next = rents.Skip(i + 1).FirstOrDefault(r => string.CompareOrdinal(r.DueDate, row.DueDate) > 0);
+            var end = next is not null ? DayBefore(next.DueDate!) : contractEndDate;
             if (end != null) { blankTo[row.Sequence] = end; }
         }
         // When nothing is blank the same list instance is returned unchanged.

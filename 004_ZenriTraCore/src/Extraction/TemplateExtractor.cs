@@ -48,9 +48,11 @@ public sealed class TemplateExtractor : IFieldExtractor
             var kept = extent.KeptPages.ToHashSet();
             // The whole reading is discarded and redone on the kept pages only. Filtering the old
             // fields would keep section ranges located on excluded pages, and a field whose hit
-            // was fenced would lose its value instead of being read again from a kept row.
+            // was fenced would lose its value instead of being read again from a kept row. The
+            // currency and both schedules below read the kept pages only as well.
             fields.Clear();
-            fields.AddRange(ReadDeclaredFields(rows.Where(r => kept.Contains(r.Page)).ToList(), tier, family));
+            rows = rows.Where(r => kept.Contains(r.Page)).ToList();
+            fields.AddRange(ReadDeclaredFields(rows, tier, family));
             fenceFlag = new RedFlag(
                 "RF23",
                 $"Fields were read from more than one record in this file; pages {string.Join(", ", extent.ExcludedPages)} were excluded as a separate document. " +

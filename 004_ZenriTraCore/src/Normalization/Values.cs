@@ -47,20 +47,22 @@ public static class Values
     }
 
     /// <summary>Contract period-group samples: values rendered dot-grouped. Valid ONLY as period groups
-    /// (1-3 digits leading, exactly 3 per inner group, 1-2 trailing), so a genuine single decimal ("1234.5")
+    /// (1-3 digits leading, exactly 3 per inner group, 1-2 trailing decimals or a last group of 3), so a genuine single decimal ("1234.5")
     /// and every document in the comma corpus are unaffected.</summary>
     private static string? PeriodGroupedFigure(string digits)
     {
         // A comma anywhere means the comma convention, so the period is left as the decimal point.
         if (digits.Contains(',')) return null;
         var parts = digits.Split('.');
-        // At least two periods are required; for example, "1.234.567" becomes "1234.567" and
+        // At least two periods are required; for example, "1.234.567" becomes "1234567" and
         // "12.000.50" becomes "12000.50", while "1234.5" is left unchanged.
         if (parts.Length < 3) return null;
         if (parts[0].Length is < 1 or > 3 || !parts[0].All(char.IsAsciiDigit)) return null;
         for (int i = 1; i < parts.Length - 1; i++)
             if (parts[i].Length != 3 || !parts[i].All(char.IsAsciiDigit)) return null;
         var last = parts[^1];
+        // A last group of three digits is one more group of a whole figure.
+        if (last.Length == 3 && last.All(char.IsAsciiDigit)) return string.Concat(parts);
         if (last.Length is < 1 or > 2 || !last.All(char.IsAsciiDigit)) return null;
         // All groups but the last are joined together and the last is kept as the decimal part.
         return string.Concat(parts[..^1]) + "." + last;

@@ -50,9 +50,9 @@ public static class PackLoader
 
         var fields = dto.Fields.Select(f =>
         {
-            // A field's shape is looked up in the pack's named shapes, and a name not found there
-            // is used as the placement text itself.
-            var placement = dto.Shapes.TryGetValue(f.Shape, out var p) ? p : f.Shape;
+            // A field's shape is looked up in the pack's named shapes, and a name not found there,
+            // or a pack with no shapes map, uses the shape as the placement text itself.
+            var placement = dto.Shapes is not null && dto.Shapes.TryGetValue(f.Shape, out var p) ? p : f.Shape;
             return new FieldSpec(f.Name, f.Labels, ParseRule(f.Rule), placement,
                 f.Fallbacks?.Select(ParseRule).ToArray(), f.ArabicLabelWords, f.Section);
         }).ToList();
