@@ -169,7 +169,8 @@ public sealed class ImagePageSource(Func<IImageDecoder> decoder) : IPageSource
             {
                 var o = (y * dw + x) * 4;
                 if (shrink)
-                    Area(src, sw, x * fx, y * fy, (x + 1) * fx, (y + 1) * fy, dst, o);
+                    // The far edge is held to the source, since (x + 1) * fx can round a hair past it.
+                    Area(src, sw, x * fx, y * fy, Math.Min((x + 1) * fx, sw), Math.Min((y + 1) * fy, sh), dst, o);
                 else
                     Bilinear(src, sw, sh, (x + 0.5) * fx - 0.5, (y + 0.5) * fy - 0.5, dst, o);
             }

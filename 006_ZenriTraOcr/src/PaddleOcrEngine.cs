@@ -27,7 +27,8 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
     /// </param>
     public PaddleOcrEngine(string modelsDir, bool singleThreaded = false)
     {
-        var opts = new SessionOptions();
+        // The sessions are built by the end of the constructor, so the options are released there.
+        using var opts = new SessionOptions();
         if (singleThreaded)
         {
             opts.IntraOpNumThreads = 1;

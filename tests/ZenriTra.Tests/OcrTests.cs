@@ -88,6 +88,9 @@ public class OcrTests(OcrModels models) : IClassFixture<OcrModels>, IDisposable
         Assert.Contains(engine.Process(heic).RedFlags, f => f.Code == "RF24" && f.Message.Contains("HEIC photo phone.heic"));
         PageRasterizer.ImageDecoder = null;
         Assert.Contains(engine.Process(photo).RedFlags, f => f.Code == "RF24");
+
+        // A shrink whose last box edge works out a hair past the source's edge.
+        Assert.Equal(19 * 19 * 4, ImagePageSource.Resample(new byte[21 * 21 * 4], 21, 21, 19, 19).Length);
     }
 
     [Theory]
