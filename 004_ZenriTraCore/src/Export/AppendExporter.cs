@@ -79,8 +79,9 @@ public static class AppendExporter
         {
             // ClosedXML could not round-trip the target: put the backup back in place
             // and fall all the way back to a NEW WORKBOOK.
+            var restore = TryRestore(targetPath, backup);
             return FallbackNewBook(data, targetPath, backup, labels,
-                why: $"{ex.GetType().Name}: {ex.Message}{TryRestore(targetPath, backup)}");
+                why: $"{ex.GetType().Name}: {ex.Message}{restore}");
         }
     }
 
@@ -103,7 +104,8 @@ public static class AppendExporter
         {
             // The save may have partly written the target, so the backup is copied back before a
             // separate workbook is produced.
-            return FallbackNewBook(data, targetPath, backup, labels, $"{why}; new-sheet also failed: {ex.Message}{TryRestore(targetPath, backup)}");
+            var restore = TryRestore(targetPath, backup);
+            return FallbackNewBook(data, targetPath, backup, labels, $"{why}; new-sheet also failed: {ex.Message}{restore}");
         }
     }
 
