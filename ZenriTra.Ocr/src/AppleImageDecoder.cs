@@ -68,8 +68,8 @@ public sealed class AppleImageDecoder : IImageDecoder
         // Passed as bytes with an explicit length, so no terminator is needed; the full path makes
         // the URL absolute.
         var utf8 = Encoding.UTF8.GetBytes(Path.GetFullPath(path));
-        nint url = 0, source = 0, image = 0, thumbnail = 0, result = 0; nint[] retained = [];
-        nint options = 0;
+        nint url = 0, source = 0, image = 0, thumbnail = 0, options = 0; nint[] keys = [];
+        nint maxPixelSize = 0;
         nint colors = 0, context = 0;
         try
         {
@@ -88,22 +88,22 @@ public sealed class AppleImageDecoder : IImageDecoder
             // For a 3024 x 4032 photo this is 4032, so the thumbnail keeps all 3024 x 4032 pixels
             // rather than being scaled down.
             var maxSide = (int)Math.Max(CGImageGetWidth(image), CGImageGetHeight(image));
-            options = CFNumberCreate(0, KCFNumberIntType, ref maxSide);
-            retained =
+            maxPixelSize = CFNumberCreate(0, KCFNumberIntType, ref maxSide);
+            keys =
             [
                 Sym(IIO, "kCGImageSourceCreateThumbnailFromImageAlways"),
                 Sym(IIO, "kCGImageSourceCreateThumbnailWithTransform"),
                 Sym(IIO, "kCGImageSourceThumbnailMaxPixelSize"),
             ];
             var yes = Sym(CF, "kCFBooleanTrue");
-            var values = new[] { yes, yes, options };
+            var values = new[] { yes, yes, maxPixelSize };
             // The kCFType callbacks make the dictionary retain its keys and values. The callbacks
             // go in by address because the function wants a pointer to the callback struct, which
             // is what the export is.
-            result = CFDictionaryCreate(0, retained, values, retained.Length,
+            options = CFDictionaryCreate(0, keys, values, keys.Length,
                 NativeLibrary.GetExport(Lib(CF), "kCFTypeDictionaryKeyCallBacks"),
                 NativeLibrary.GetExport(Lib(CF), "kCFTypeDictionaryValueCallBacks"));
-            thumbnail = CGImageSourceCreateThumbnailAtIndex(source, 0, result);
+            thumbnail = CGImageSourceCreateThumbnailAtIndex(source, 0, options);
             if (thumbnail == 0)
                 throw new PhotoDecodeException(name, kind, "orientation");
             // Size is read from the thumbnail, not the full image, because a rotating orientation
@@ -138,7 +138,7 @@ public sealed class AppleImageDecoder : IImageDecoder
             // Only nonzero handles are released, since CFRelease on null is not allowed. The keys
             // and kCFBooleanTrue are global constants read through Sym, not owned here, so they
             // are left alone.
-            foreach (var cf in new[] { context, colors, thumbnail, result, options, image, source, url }.Where(o => o != 0))
+            foreach (var cf in new[] { context, colors, thumbnail, options, maxPixelSize, image, source, url }.Where(o => o != 0))
                 CFRelease(cf);
         }
     }

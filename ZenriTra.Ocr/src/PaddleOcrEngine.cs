@@ -111,7 +111,7 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
                 // template extractor needs it; a quarter turn swaps the sides, so that frame's
                 // height is raw.Width. Scale 4.2 must match the OcrScale the pages were rendered at.
                 foreach (var (box, text, conf) in best)
-                    Emit(lines, raw.PageNumber, box, text, conf, raw.Width, 4.2);
+                    Emit(lines, raw.PageNumber, box, text, conf, raw.Width, PageRasterizer.OcrScale);
                 continue;
             }
 
@@ -119,7 +119,7 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
             // The boxes are in the preprocessed page's frame. Only that frame's height is
             // needed for the top-left -> bottom-left flip.
             foreach (var (box, text, conf) in ReadPage(page))
-                Emit(lines, raw.PageNumber, box, text, conf, page.Height, 4.2);
+                Emit(lines, raw.PageNumber, box, text, conf, page.Height, PageRasterizer.OcrScale);
         }
 
         return lines;
@@ -163,7 +163,7 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
         int th = Math.Max(32, (int)Math.Round(h * ratio / 32) * 32);
 
         var mean = new[] { 0.485f, 0.456f, 0.406f };
-        var stdr = new[] { 0.229f, 0.224f, 0.225f };
+        var std = new[] { 0.229f, 0.224f, 0.225f };
         var tensor = new DenseTensor<float>([1, 3, th, tw]);
         for (int y = 0; y < th; y++)
         {
@@ -174,7 +174,7 @@ public sealed class PaddleOcrEngine : IOcrEngine, IDisposable
                 int sx = Math.Min(w - 1, (int)(x * (double)w / tw));
                 int si = (sy * w + sx) * 3;
                 for (int c = 0; c < 3; c++)
-                    tensor[0, c, y, x] = (rgb[si + c] / 255f - mean[c]) / stdr[c];
+                    tensor[0, c, y, x] = (rgb[si + c] / 255f - mean[c]) / std[c];
             }
         }
 

@@ -45,8 +45,7 @@ public static class PageRasterizer
 
         // Only the pixels are replaced. Width and height stay those of raw, so Deskew's output
         // must keep the raw size.
-        float[] pixels = Preprocessing.Deskew(raw.Rgb, raw.Width, raw.Height).Item1;
-        return raw with { Rgb = pixels };
+        return raw with { Rgb = Preprocessing.Deskew(raw.Rgb, raw.Width, raw.Height).Item1 };
     }
 
     /// <summary>The page turned to the given content orientation.</summary>
