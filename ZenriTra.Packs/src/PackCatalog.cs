@@ -25,7 +25,7 @@ public sealed record PackEntry(
 }
 
 /// <summary>
-/// The checksum manifest (B3.3). Every pack must state its exact size and
+/// The checksum manifest. Every pack must state its exact size and
 /// checksum in advance.
 /// </summary>
 public sealed class PackCatalog
@@ -52,7 +52,7 @@ public sealed class PackCatalog
             // A zero or negative size is rejected because the downloader compares the server's
             // length and the resume offset against this value.
             if (p.SizeBytes <= 0)
-                throw new InvalidDataException($"pack '{p.Id}' has no size; B6.2 requires the exact size up front");
+                throw new InvalidDataException($"pack '{p.Id}' has no size; the exact size is required up front");
             // Null fails this check too; only the length is checked, so a 64-character value that
             // is not hex passes and can never match a digest.
             if (p.Sha256?.Length != 64)

@@ -26,7 +26,7 @@ public sealed record PackProgress(long BytesCompleted, long TotalBytes)
 }
 
 /// <summary>
-/// Resumable, checksummed pack download (B3.3). A Range request continues a
+/// Resumable, checksummed pack download. A Range request continues a
 /// partial .part file; the finished file is hashed and only a digest match
 /// against the manifest moves it to its final name. On a mismatch the file
 /// is deleted and nothing installs.
@@ -56,7 +56,7 @@ public sealed class PackDownloader
     public static bool IsInstalled(string packsRoot, PackEntry pack) =>
         File.Exists(InstalledPath(packsRoot, pack));
 
-    /// <summary>Deletes the installed pack file, its unpacked folder and any partial download (B3.4).</summary>
+    /// <summary>Deletes the installed pack file, its unpacked folder and any partial download.</summary>
     public static void Remove(string packsRoot, PackEntry pack)
     {
         foreach (var p in new[] { InstalledPath(packsRoot, pack), PartialPath(packsRoot, pack) })
@@ -102,7 +102,7 @@ public sealed class PackDownloader
         catch (OperationCanceledException)
         {
             // Cancel keeps the partial file, so the next attempt resumes, and the
-            // catalog stays intact because nothing was installed (B3.3).
+            // catalog stays intact because nothing was installed.
             return new PackInstallResult(PackInstallOutcome.Cancelled, null, 0,
                 "cancelled; partial download kept for resume");
         }
