@@ -5,7 +5,7 @@ using ZenriTra.Shell.ViewModels;
 namespace ZenriTra.Shell;
 
 /// <summary>
-/// The schedule generator (M7.2). A preview dialog: Generate validates and returns the
+/// The schedule generator. A preview dialog: Generate validates and returns the
 /// rows; Cancel returns null. The rows land in the open contract's payment table only when
 /// the caller applies them, so the user still reviews the table afterwards.
 /// </summary>

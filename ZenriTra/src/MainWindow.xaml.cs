@@ -151,7 +151,7 @@ public partial class MainWindow : Window
     {
         if (_vm is null) return;
         // The model is built just for this window. The language choice lives inside
-        // it, so a language picked there cannot reach the bar's globe (4B1.1).
+        // it, so a language picked there cannot reach the bar's globe.
         var model = new SettingsViewModel(SettingsStore.Default, _vm.LicenseGate, null, () => _vm.CanResume)
         {
             KeyDoor = KeyDoor,
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         var window = new SettingsWindow(model) { Owner = this };
 
         // Pressing Restart inside the window: save, close, and let the owner reopen.
-        // Done through the model rather than the XAML so the path can be tested (4B1.1e).
+        // Done through the model rather than the XAML so the path can be tested.
         bool restart = false;
         // Replaces whatever Restart the model had, so Restart pressed in this window saves first
         // and then ends the dialog.
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             window.Close();
         };
 
-        // Closing without Restart still applies the settings to this window (4B1.2).
+        // Closing without Restart still applies the settings to this window.
         window.ShowDialog();
         // Runs after ShowDialog returns whichever way the window closed, so settings apply even
         // without a Restart.
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Restarts the interface through the one door that asks first, so a Restart pressed while
-    /// work is in progress cannot cut it short (UI-2). Used by the language menu and by the
+    /// work is in progress cannot cut it short. Used by the language menu and by the
     /// Restart inside the settings window.
     /// </summary>
     internal async Task RestartInterfaceAsync()
