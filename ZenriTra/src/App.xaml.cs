@@ -60,8 +60,8 @@ public partial class App : System.Windows.Application
                 return;
             }
 
-            int width = 1240;
-            int height = 760;
+            int width = Frames.DefaultWidth;
+            int height = Frames.DefaultHeight;
             // Width and height are read only as a pair; a lone width at position 2 is ignored and
             // the 1240x760 default stands. A failed TryParse zeroes the out value, but the run
             // stops at once, so that zero is never used.

@@ -21,8 +21,8 @@ namespace ZenriTra.Shell;
 /// </summary>
 internal static class Frames
 {
-    private const int DefaultWidth = 1240;
-    private const int DefaultHeight = 760;
+    internal const int DefaultWidth = 1240;
+    internal const int DefaultHeight = 760;
 
     /// <summary>
     /// Renders every evidence frame into <paramref name="outDir"/>.

@@ -357,7 +357,7 @@ public partial class MainWindow : Window
             ?? throw new InvalidOperationException($"page {prov.Page} not found in {Path.GetFileName(pdfPath)}");
 
         // Raster scale: 2.8 image pixels per PDF point.
-        return (ToBitmap(page), ProvenanceOverlay.MapToImage(prov, page.Height, 2.8));
+        return (ToBitmap(page), ProvenanceOverlay.MapToImage(prov, page.Height, PageRasterizer.Scale));
     }
 
     private static BitmapSource ToBitmap(RasterPage page)
