@@ -189,12 +189,11 @@ public partial class App : System.Windows.Application
         // PDF pages come from the renderer this process's architecture keeps.
         PageRasterizer.Source = WindowsPdfPageSource.ForThisProcess();
 
-        var vm = new MainViewModel(
+        return new MainViewModel(
             engine.Process,
             new TrialLicenseGate(isTrial),
             journalPath,
             settings);
-        return vm;
     }
 
     /// <summary>
@@ -273,10 +272,10 @@ public partial class App : System.Windows.Application
         bool resume = args.Contains("--resume");
 
         // --models runs the same probe against a specific model set.
-        var models = Array.IndexOf(args, "--models");
+        var modelsTag = Array.IndexOf(args, "--models");
         // "--models" as the last argument is ignored rather than rejected, and the configured
         // models folder applies.
-        var modelsDir = models >= 0 && models + 1 < args.Length ? args[models + 1] : null;
+        var modelsDir = modelsTag >= 0 && modelsTag + 1 < args.Length ? args[modelsTag + 1] : null;
 
         // Batch runs without the trial gate, so its counts show full processing.
         var vm = BuildViewModel(journal, isTrial: false, modelsDir);
@@ -449,8 +448,8 @@ public partial class App : System.Windows.Application
     private static int RunSmoke(string[] args)
     {
         string? folder = args.Length > 1 ? args[1] : null;
-        string? outcome = args.Length > 2 ? args[2] : null;
-        if (folder is null || outcome is null)
+        string? outFile = args.Length > 2 ? args[2] : null;
+        if (folder is null || outFile is null)
         {
             // From a shortcut with no console attached this is never seen; the usage line matters
             // when the binary is run by hand.
@@ -491,13 +490,13 @@ public partial class App : System.Windows.Application
 
         // GetFullPath keeps GetDirectoryName from returning an empty string for a bare file name,
         // so the report's folder is created first.
-        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outcome))!);
-        System.IO.File.WriteAllText(outcome, sb.ToString(), System.Text.Encoding.UTF8);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outFile))!);
+        System.IO.File.WriteAllText(outFile, sb.ToString(), System.Text.Encoding.UTF8);
         // The scratch journal goes once the report is written.
         try { System.IO.File.Delete(journal); } catch { }
 
         // Only an "ERR" flag fails the smoke run; other red flags are reported but still pass.
-        bool proven = vm.Documents.Any(d => d.RedFlags.Any(f => f.Code == "ERR"));
-        return proven ? 1 : 0;
+        bool hasErrorFlag = vm.Documents.Any(d => d.RedFlags.Any(f => f.Code == "ERR"));
+        return hasErrorFlag ? 1 : 0;
     }
 }

@@ -74,12 +74,12 @@ internal static class Frames
             ?.Fields.FirstOrDefault(f => f.Name == "contract_value");
         RunOnDispatcher(() => neutralWindow.PreviewRender);
         SaveAt(neutralRoot, Path.Combine(outDir, "02-review-extracted.png"), width, height, scale);
-        var neutralEx = neutralVm.SelectedDocument?.ReviewFields.Count(f =>
+        var neutralExtracted = neutralVm.SelectedDocument?.ReviewFields.Count(f =>
             !string.IsNullOrWhiteSpace(f.Value)) ?? 0;
         var neutralPays = neutralVm.SelectedDocument?.Payments.Count ?? 0;
         summary.AppendLine(
             $"02-review-extracted.png jurisdiction-neutral specimen (queue 194) as EXTRACTED, its OWN " +
-            $"single-document batch: {neutralEx} field(s) carry a value, click-to-source box on " +
+            $"single-document batch: {neutralExtracted} field(s) carry a value, click-to-source box on " +
             $"contract_value, form family {neutralVm.SelectedDocument?.FormFamily}, flags " +
             $"{neutralVm.SelectedDocument?.RedFlagSummary}");
         summary.AppendLine(
@@ -105,10 +105,10 @@ internal static class Frames
         Save(Path.Combine(outDir, "04-after-accept-all.png"));
         summary.AppendLine("04-after-accept-all.png accepted bands applied; selection parked on the next cell needing review");
 
-        var scratch2 = ShellPaths.HarnessScratch("frames-c") + ".jsonl";
+        var composedScratch = ShellPaths.HarnessScratch("frames-c") + ".jsonl";
         var composed = SpecimenSet.ComposedShowcase(inputs[0], placed);
         var composedVm = new MainViewModel(
-            _ => composed, new TrialLicenseGate(false), scratch2)
+            _ => composed, new TrialLicenseGate(false), composedScratch)
         { Notify = notes.Add };
         var composedWindow = new MainWindow { DataContext = composedVm };
         var composedRoot = (FrameworkElement)composedWindow.Content;
@@ -156,9 +156,9 @@ internal static class Frames
         foreach (var (fileName, reference, unit, tenant) in batchVariants)
             SpecimenSet.WriteNeutralVariant(batchDir, fileName, reference, unit, tenant);
 
-        var scratch5 = ShellPaths.HarnessScratch("frames-q") + ".jsonl";
+        var batchScratch = ShellPaths.HarnessScratch("frames-q") + ".jsonl";
         var batchVm = new MainViewModel(
-            new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch5)
+            new ZenriTraEngine().Process, new TrialLicenseGate(false), batchScratch)
         { Notify = notes.Add };
         var batchWindow = new MainWindow { DataContext = batchVm };
         var batchRoot = (FrameworkElement)batchWindow.Content;
@@ -177,7 +177,7 @@ internal static class Frames
             "Accept all high applied, source box on security_deposit. Each is the neutral specimen " +
             $"under its own reference, unit and tenant; flags " +
             string.Join(" / ", batchVm.Documents.Select(d => d.RedFlagSummary).Distinct()));
-        try { File.Delete(scratch5); } catch { /* per-run payload */ }
+        try { File.Delete(batchScratch); } catch { /* per-run payload */ }
 
         // The store about surface at 1.6x.
         var neutralAbout = new AboutViewModel(
@@ -197,9 +197,9 @@ internal static class Frames
 
         // A neutral lease with no lessee line, which must raise RF05 on tenant_name_en.
         var flaggedFile = SpecimenSet.WriteNeutralMissingTenant(Path.Combine(outDir, "store-flagged"), "lease-suite-17.pdf");
-        var scratch7 = ShellPaths.HarnessScratch("frames-f") + ".jsonl";
+        var flaggedScratch = ShellPaths.HarnessScratch("frames-f") + ".jsonl";
         var flaggedVm = new MainViewModel(
-            new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch7)
+            new ZenriTraEngine().Process, new TrialLicenseGate(false), flaggedScratch)
         { Notify = notes.Add };
         var flaggedWindow = new MainWindow { DataContext = flaggedVm };
         var flaggedRoot = (FrameworkElement)flaggedWindow.Content;
@@ -214,7 +214,7 @@ internal static class Frames
         summary.AppendLine(
             $"13-store-flagged.png    STORE: a neutral lease with no lessee line printed; flags " +
             $"{flaggedVm.SelectedDocument?.RedFlagSummary}; empty tenant cell, selection on landlord_name_en");
-        try { File.Delete(scratch7); } catch { /* per-run payload */ }
+        try { File.Delete(flaggedScratch); } catch { /* per-run payload */ }
 
         var settingsDemoScratch = ShellPaths.HarnessScratch("frames-settings-s") + ".json";
         var settingsDemoRoot = (FrameworkElement)new SettingsWindow(new SettingsViewModel(
@@ -238,9 +238,9 @@ internal static class Frames
             Directory.CreateDirectory(arabicDir);
             var arabicSheet = Path.Combine(arabicDir, "tenancy-contract-arabic.pdf");
             File.Copy(arabicSource, arabicSheet, overwrite: true);
-            var scratch6 = ShellPaths.HarnessScratch("frames-a") + ".jsonl";
+            var arabicScratch = ShellPaths.HarnessScratch("frames-a") + ".jsonl";
             var arabicVm = new MainViewModel(
-                new ZenriTraEngine().Process, new TrialLicenseGate(false), scratch6)
+                new ZenriTraEngine().Process, new TrialLicenseGate(false), arabicScratch)
             {
                 Notify = notes.Add,
             };
@@ -260,14 +260,14 @@ internal static class Frames
             summary.AppendLine("15-store-arabic.png     STORE, LAST: the Arabic specimen (D-197) READ by the real engine, " +
                 $"Accept all high applied, source box on {arabicVm.SelectedField?.Name ?? "(none)"}; " +
                 $"flags {arabicDoc?.RedFlagSummary}. Regional template and AED allowed on this shot only");
-            try { File.Delete(scratch6); } catch { /* per-run payload */ }
+            try { File.Delete(arabicScratch); } catch { /* per-run payload */ }
         }
 
         // Banned-token scan: the about lines and every value shown on the neutral, batch and
         // flagged frames must carry no regional template name or currency code.
         var banned = new Regex(@"\b(ejari|AED|Dubai|Emirates|UAE|GCC|Gulf)\b", RegexOptions.IgnoreCase);
         var ledgerDocs = neutralVm.Documents.Concat(batchVm.Documents).Concat(flaggedVm.Documents);
-        var aboutLines = new List<(string Source, string? Text)>
+        var shownTexts = new List<(string Source, string? Text)>
         {
             ("About licence line", neutralAbout.LicenceLine),
             ("About engine line", neutralAbout.EngineLine),
@@ -277,14 +277,14 @@ internal static class Frames
         };
         foreach (var d in ledgerDocs)
         {
-            aboutLines.Add(("file name", d.SourceFile));
-            aboutLines.Add((d.SourceFile + " form family", d.FormFamily));
-            aboutLines.AddRange(d.RedFlags.Select(f => (d.SourceFile + " flag " + f.Code, f.Message)));
-            aboutLines.AddRange(d.Fields.Select(f => (d.SourceFile + " field " + f.Name, f.DisplayValue)));
-            aboutLines.AddRange(d.Payments.Select(p =>
+            shownTexts.Add(("file name", d.SourceFile));
+            shownTexts.Add((d.SourceFile + " form family", d.FormFamily));
+            shownTexts.AddRange(d.RedFlags.Select(f => (d.SourceFile + " flag " + f.Code, f.Message)));
+            shownTexts.AddRange(d.Fields.Select(f => (d.SourceFile + " field " + f.Name, f.DisplayValue)));
+            shownTexts.AddRange(d.Payments.Select(p =>
                 ($"{d.SourceFile} payment {p.Sequence}", $"{p.Currency} {p.ChargeLabel} {p.BankName}")));
         }
-        var leaks = aboutLines.Where(
+        var leaks = shownTexts.Where(
             s => s.Text is not null && banned.IsMatch(s.Text))
             .Select(s => $"'{banned.Match(s.Text!).Value}' in {s.Source}")
             .ToList();
@@ -310,7 +310,7 @@ internal static class Frames
         try
         {
             File.Delete(scratch);
-            File.Delete(scratch2);
+            File.Delete(composedScratch);
         }
         catch
         {
@@ -320,12 +320,12 @@ internal static class Frames
         Console.WriteLine(summary);
         var ok = vm.TotalDocuments == inputs.Count
             && neutralVm.TotalDocuments == 1
-            && neutralEx >= 8;
+            && neutralExtracted >= 8;
         if (!ok)
         {
             Console.Error.WriteLine(
                 $"FAIL: {vm.TotalDocuments}/{inputs.Count} shared documents, " +
-                $"{neutralVm.TotalDocuments}/1 neutral document, {neutralEx} extracted values on " +
+                $"{neutralVm.TotalDocuments}/1 neutral document, {neutralExtracted} extracted values on " +
                 "the neutral specimen. The frames would depict a surface the engine did not produce.");
         }
 
