@@ -1,6 +1,6 @@
 namespace ZenriTra.Shell;
 
-/// <summary>REQ-N-072: folder logic for a no-install standalone app. No installer, no service — everything is one
+/// <summary>Folder logic for a no-install standalone app. No installer, no service — everything is one
 /// folder in the user's profile.</summary>
 public static class ShellPaths
 {

@@ -8,7 +8,7 @@ namespace ZenriTra.Shell.ViewModels;
 
 /// <summary>
 /// The UI state of one document in the session: file, engine output, field
-/// review cells (ADR-0009), payment rows (ADR-0012).
+/// review cells, payment rows.
 /// </summary>
 public sealed class DocumentViewModel : ObservableObject
 {
@@ -57,7 +57,7 @@ public sealed class DocumentViewModel : ObservableObject
         }
     }
 
-    /// <summary>An OCR-pending row (ADR-0011 batch flow): path known, no engine output yet.</summary>
+    /// <summary>An OCR-pending row: path known, no engine output yet.</summary>
     public DocumentViewModel(string fullPath)
     {
         // A pending document has empty collections and IsProcessed false, so it never reports
@@ -113,8 +113,8 @@ public sealed class DocumentViewModel : ObservableObject
         }
     }
 
-    /// <summary>The document's line under its name: what engine read it (raw token,
-    /// ADR-0022) and how the review stands.</summary>
+    /// <summary>The document's line under its name: what engine read it (raw token)
+    /// and how the review stands.</summary>
     public string SubLine => IsProcessed ? $"{EngineText.FormFamily(FormFamily ?? "")} · {ReviewSummary}" : ReviewSummary;
 
     public ReviewGroup Group {
@@ -141,7 +141,7 @@ public sealed class DocumentViewModel : ObservableObject
         _ => Strings.Group_FullyAccepted
     };
 
-    /// <summary>Low-confidence fields not yet accepted or edited — the review targets (ADR-0009 rule 3).</summary>
+    /// <summary>Low-confidence fields not yet accepted or edited — the review targets.</summary>
     public IEnumerable<FieldViewModel> FieldsNeedingReview => ReviewFields.Where(f => f.NeedsReview);
 
     public void AcceptAllHighConfidence()
@@ -170,7 +170,7 @@ public sealed class DocumentViewModel : ObservableObject
             Payments.Select(p => p.ToRow()).ToList(),
             Route);
 
-    /// <summary>Appends a manual payment row or rent line (degraded-resilience spec).</summary>
+    /// <summary>Appends a manual payment row or rent line.</summary>
     public PaymentRowViewModel AddPaymentRow()
     {
         var row = new PaymentRowViewModel(new PaymentRow(

@@ -100,7 +100,7 @@ public sealed class FieldViewModel : ObservableObject
 
 /// <summary>
 /// A payment/rent schedule row in the review grid. The shell ships no engine
-/// enumerator (ADR-0012) — rows arrive from maintained profiles only, fully
+/// enumerator — rows arrive from maintained profiles only, fully
 /// reviewable and correctable by hand.
 /// </summary>
 public sealed class PaymentRowViewModel : ObservableObject
@@ -159,9 +159,9 @@ public sealed class PaymentRowViewModel : ObservableObject
 
     /// <summary>
     /// The row as it stands. Edited rows carry <see cref="PaymentOrigin.Manual"/>
-    /// (ADR-0016) so a re-run — which rebuilds the grid over the new engine rows —
+    /// so a re-run — which rebuilds the grid over the new engine rows —
     /// reports them Preserved. Every other part of the row rides through the grid
-    /// untouched (ADR-0020).
+    /// untouched.
     /// </summary>
     public PaymentRow ToRow() => _source with {
         DueDate = DueDate,

@@ -18,9 +18,9 @@ public static class ScheduleFrequencyExtensions
 }
 
 /// <summary>
-/// Engine-computed payment schedule generation (build spec 5: "the engine may
-/// generate obvious rows when sufficient input is available"). Computation, not
-/// document reading — the reading engine stays structurally barred per ADR-0012.
+/// Engine-computed payment schedule generation (the engine may
+/// generate obvious rows when sufficient input is available). Computation, not
+/// document reading — the reading engine stays structurally barred.
 /// </summary>
 public static class GenerateSchedule
 {
@@ -68,7 +68,7 @@ public static class GenerateSchedule
     }
 }
 
-/// <summary>State for the review's schedule-generation control (build spec 5).</summary>
+/// <summary>State for the review's schedule-generation control.</summary>
 public sealed class GeneratorViewModel : ObservableObject
 {
     private string _chargeType = "base_rent";
@@ -86,7 +86,7 @@ public sealed class GeneratorViewModel : ObservableObject
     public ScheduleFrequency Frequency { get => _frequency; set => Set(ref _frequency, value); }
     public int Count { get => _count; set => Set(ref _count, value); }
     public DateTime? FirstDate { get => _firstDate; set => Set(ref _firstDate, value); }
-    /// <summary>Lump amount for the whole series — an engine-read amount, never a guess (ADR-0012).</summary>
+    /// <summary>Lump amount for the whole series — an engine-read amount, never a guess.</summary>
     public string TotalText { get => _totalText; set => Set(ref _totalText, value); }
     public string? ValidationMessage { get => _validationMessage; set { if (Set(ref _validationMessage, value)) Raise(nameof(HasValidationMessage)); } }
     public bool HasValidationMessage => !string.IsNullOrEmpty(ValidationMessage);
