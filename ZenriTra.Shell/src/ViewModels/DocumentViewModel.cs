@@ -176,7 +176,7 @@ public sealed class DocumentViewModel : ObservableObject
         var row = new PaymentRowViewModel(new PaymentRow(
             Payments.Count == 0 ? 1 : Payments.Max(p => p.Sequence) + 1,
             DueDate: null, Amount: null, Currency: InferredCurrency,
-            ChequeNumber: null, BankName: null, Confidence.Low, ChargeType: "unknown",
+            ChequeNumber: null, BankName: null, Confidence.Low, ChargeType: ChargeTypes.Unknown,
             Origin: PaymentOrigin.Manual));
         Payments.Add(row);
         return row;

@@ -71,7 +71,7 @@ public static class GenerateSchedule
 /// <summary>State for the review's schedule-generation control.</summary>
 public sealed class GeneratorViewModel : ObservableObject
 {
-    private string _chargeType = "base_rent";
+    private string _chargeType = ChargeTypes.BaseRent;
     private ScheduleFrequency _frequency;
     private int _count = 4;
     private DateTime? _firstDate = DateTime.Today;

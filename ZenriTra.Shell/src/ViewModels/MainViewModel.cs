@@ -184,7 +184,7 @@ public sealed class MainViewModel : ObservableObject
     public ILicenseGate LicenseGate => _gate;
 
     public string TrialBanner => _gate.IsTrial
-        ? string.Format(Strings.Main_TrialBanner, 3)
+        ? string.Format(Strings.Main_TrialBanner, TrialLicenseGate.TrialBatchLimit)
         : "";
 
     private void OnLicenceChanged()
@@ -800,7 +800,7 @@ public sealed class MainViewModel : ObservableObject
         // new.
         if (!Directory.Exists(input))
             return File.Exists(input) && (ImageFiles.HasOfferedExtension(input)
-                || input.EndsWith(".lrphotos", StringComparison.OrdinalIgnoreCase))
+                || input.EndsWith(PhotoSet.Extension, StringComparison.OrdinalIgnoreCase))
                 ? new[] { input } : Array.Empty<string>();
         // Every subfolder is searched, but only image extensions are kept here, so a .lrphotos
         // file inside a folder is not picked up.

@@ -485,7 +485,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string TempCaption =>
         string.Format(_hasResumableBatch()
             ? Strings.Settings_TempCaptionKeeping
-            : Strings.Settings_TempCaption, 7);
+            : Strings.Settings_TempCaption, TempMaintenance.StaleAfterDays);
 
     private string _statusMessage = "";
     public string StatusMessage
