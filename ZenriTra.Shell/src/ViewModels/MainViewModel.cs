@@ -37,7 +37,7 @@ public sealed class MainViewModel : ObservableObject
     public Func<string?>? PickInputFolder { get; set; }
     public Func<IReadOnlyList<string>?>? PickInputFiles { get; set; }
     public Func<string?>? PickExportFolder { get; set; }
-    public Func<(string Path, string Sheet)?>? PickAppendTarget { get; set; }
+    public Func<(string Path, string Table)?>? PickAppendTarget { get; set; }
     public Action<string>? Notify { get; set; }
     public Func<CloseChoice>? AskBeforeClosing { get; set; }
 
@@ -696,13 +696,13 @@ public sealed class MainViewModel : ObservableObject
         {
             // off the UI thread: this reads and rewrites the whole chosen sheet
             var result = await Task.Run(() => AppendExporter.AppendContracts(
-                data, target.Value.Path, target.Value.Sheet, ExportText.For(_settings)));
+                data, target.Value.Path, target.Value.Table, ExportText.For(_settings)));
             // Every outcome but a refusal wrote the review somewhere, so only a refusal keeps the
             // work marked unsaved.
             if (result.Outcome != AppendOutcome.RefusedLocked) HasUnsavedReview = false;
             StatusMessage = result.Outcome switch
             {
-                AppendOutcome.Appended => string.Format(Strings.Status_Appended, target.Value.Sheet, result.BackupPath),
+                AppendOutcome.Appended => string.Format(Strings.Status_Appended, target.Value.Table, result.BackupPath),
                 AppendOutcome.FellBackNewSheet => string.Format(Strings.Status_AppendNewSheet, result.BackupPath),
                 AppendOutcome.FellBackNewBook => string.Format(Strings.Status_AppendNewBook, result.WrittenPath),
                 AppendOutcome.RefusedLocked => result.Detail is null ? Strings.Status_AppendRefused : EngineText.Sentence(result.Detail),
