@@ -19,8 +19,8 @@ internal static class SampleContracts
         using (var stock = Assembly.GetExecutingAssembly()
                    .GetManifestResourceStream(BilingualResource)
                ?? throw new InvalidOperationException($"missing embedded resource {BilingualResource}"))
-        using (var out_ = File.Create(bilingual))
-            stock.CopyTo(out_);
+        using (var output = File.Create(bilingual))
+            stock.CopyTo(output);
         return [english, bilingual];
     }
 

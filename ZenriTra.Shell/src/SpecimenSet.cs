@@ -300,18 +300,18 @@ internal static class SpecimenSet
         // no Arabic text is placed.
         var fields = new[]
         {
-            CK("registration_number", "9900000000000002", 0, Confidence.Low, raw: null),
-            CK("contract_date", "2026-03-03", 1, Confidence.Low, raw: null),
-            CK("start_date", "2026-04-01", 2, Confidence.Low, raw: null),
-            CK("end_date", "2027-03-31", 3, Confidence.Low, raw: null),
-            CK("contract_value", "96000.00", 4, Confidence.Low, raw: null),
-            CK("annual_rent", "96000.00", 5, Confidence.Low, raw: null),
-            CK("security_deposit", "4800.00", 6, Confidence.Medium, raw: "٤٨٠٠ AED"),
-            CK("landlord_name_en", "SPECIMEN HOLDINGS FZE", 7, Confidence.Low, raw: null),
-            CK("tenant_name_en", "SPECIMEN TENANT TWO", 8, Confidence.Low, raw: null),
-            CK("landlord_name_ar", "شركة النموذج للعقارات ذ.م.م", 7, Confidence.Low, raw: null),
-            CK("tenant_name_ar", "نموذج مستأجر تجريبي", 8, Confidence.Medium, raw: null),
-            CK("building_name", "برج النموذج Tower 4", 9, Confidence.Low, raw: null),
+            Field("registration_number", "9900000000000002", 0, Confidence.Low, raw: null),
+            Field("contract_date", "2026-03-03", 1, Confidence.Low, raw: null),
+            Field("start_date", "2026-04-01", 2, Confidence.Low, raw: null),
+            Field("end_date", "2027-03-31", 3, Confidence.Low, raw: null),
+            Field("contract_value", "96000.00", 4, Confidence.Low, raw: null),
+            Field("annual_rent", "96000.00", 5, Confidence.Low, raw: null),
+            Field("security_deposit", "4800.00", 6, Confidence.Medium, raw: "٤٨٠٠ AED"),
+            Field("landlord_name_en", "SPECIMEN HOLDINGS FZE", 7, Confidence.Low, raw: null),
+            Field("tenant_name_en", "SPECIMEN TENANT TWO", 8, Confidence.Low, raw: null),
+            Field("landlord_name_ar", "شركة النموذج للعقارات ذ.م.م", 7, Confidence.Low, raw: null),
+            Field("tenant_name_ar", "نموذج مستأجر تجريبي", 8, Confidence.Medium, raw: null),
+            Field("building_name", "برج النموذج Tower 4", 9, Confidence.Low, raw: null),
         };
 
         return new DocumentResult(
@@ -329,7 +329,7 @@ internal static class SpecimenSet
             ExtractionRoute.Text);
 
         // When raw is null, the printed text of that box is used as the raw value.
-        ExtractedField CK(string name, string value, int box, Confidence c, string? raw = null) =>
+        ExtractedField Field(string name, string value, int box, Confidence c, string? raw = null) =>
             new(name, value, raw ?? boxes[box].Text, c, new Provenance(1, boxes[box].X, boxes[box].Y, boxes[box].Width, boxes[box].Height), ExtractionTier.TemplateText);
     }
 }

@@ -22,15 +22,15 @@ public sealed record SweepResult(int FilesDeleted, long BytesFreed, int Skipped)
         }
 
         return Skipped > 0
-            ? string.Format(Strings.Temp_ClearedSomeInUse, FilesDeleted, Megabytes(BytesFreed), Skipped)
-            : string.Format(Strings.Temp_Cleared, FilesDeleted, Megabytes(BytesFreed));
+            ? string.Format(Strings.Temp_ClearedSomeInUse, FilesDeleted, SizeText(BytesFreed), Skipped)
+            : string.Format(Strings.Temp_Cleared, FilesDeleted, SizeText(BytesFreed));
     }
 
     /// <summary>
     /// Below one megabyte the size shows in whole kilobytes, at least 1, so 300 bytes reads as 1 KB
     /// rather than 0.
     /// </summary>
-    private static string Megabytes(long bytes) => bytes < 1L << 20
+    private static string SizeText(long bytes) => bytes < 1L << 20
         ? string.Format(Strings.Unit_Kilobytes, Math.Max(1L, bytes / 1024))
         : string.Format(Strings.Unit_Megabytes, bytes / (double)(1L << 20));
 }

@@ -94,11 +94,11 @@ public static class RatingPolicy
 
         // Compares against the last counted day only; going back to an earlier day, such as after
         // a clock change, counts as a new day.
-        var samedayAsBefore = state.LastExportDay == today;
+        var sameDayAsBefore = state.LastExportDay == today;
         return state with
         {
             ExportedDocuments = Saturating(state.ExportedDocuments, documents),
-            ExportDays = samedayAsBefore ? state.ExportDays : Saturating(state.ExportDays, 1),
+            ExportDays = sameDayAsBefore ? state.ExportDays : Saturating(state.ExportDays, 1),
             LastExportDay = today,
         };
     }
