@@ -3,8 +3,7 @@ namespace ZenriTra.Core;
 /// <summary>
 /// The document record the desktop edits and diffs in memory, and the CLI's run output.
 /// No method rounds, reformats or alters <see cref="ExtractedField.Value"/>, so equality is the
-/// provenance round-trip test: a record read back compares equal to the one that was emitted (B3,
-/// B5.5).
+/// provenance round-trip test: a record read back compares equal to the one that was emitted.
 /// </summary>
 public sealed record DocumentResult(
     string SourceFile,

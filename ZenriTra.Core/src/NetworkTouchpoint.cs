@@ -1,17 +1,17 @@
 namespace ZenriTra.Core;
 
 /// <summary>
-/// One way this product can, in principle, reach the network. The B4.1 invariant is a fixed,
+/// One way this product can, in principle, reach the network. The invariant is a fixed,
 /// finite list: this product's only distributed code paths are these, and each is user-initiated
 /// except the Store licence check, which the Store's own runtime performs on the product's behalf.
 /// </summary>
-/// <param name="Assembly">The assembly that owns it, because B4.1 is audited per assembly.</param>
+/// <param name="Assembly">The assembly that owns it, because the list is audited per assembly.</param>
 /// <param name="UserFacingNoun">The plain phrase the Privacy notice and the About surface use.</param>
 /// <param name="Rationale">Why a reader of the privacy notice can trust the line.</param>
 /// <param name="Built">
 /// False only where this build does not yet contain the code, so that the Privacy notice does not
 /// claim a check that is not there. The Store licence check is the only false value in this list:
-/// it is B4.1 touchpoint 1 and arrives at Chunk C6.
+/// it is not built yet.
 /// </param>
 public sealed record NetworkTouchpoint(
     string Assembly,
@@ -20,32 +20,32 @@ public sealed record NetworkTouchpoint(
     bool Built);
 
 /// <summary>
-/// B4.1's network-touchpoint list, which is the standing networking invariant and therefore
+/// The network-touchpoint list, which is the standing networking invariant and therefore
 /// something this product can state about itself rather than assert. Two uses share one list so
 /// they cannot disagree: the Privacy notice (<see cref="PrivacySentence"/>, before any `list`/`run`
 /// output) and the About surface (<see cref="ForAbout"/>).
 /// </summary>
 public static class NetworkTouchpoints
 {
-    /// <summary>Every B4.1 touchpoint, in the order the spec names them.</summary>
+    /// <summary>Every touchpoint, in a fixed order.</summary>
     public static readonly IReadOnlyList<NetworkTouchpoint> All =
     [
         new(
             Assembly: "ZenriTra.Packs",
             UserFacingNoun: "the optional engine-pack download, started by you",
-            Rationale: "B4.1 touchpoint 2: the model-pack downloader (B6.2), the only downloader "
+            Rationale: "the model-pack downloader, the only downloader "
                        + "in the product",
             Built: true),
         new(
             Assembly: "ZenriTra.Licensing",
             UserFacingNoun: "checking your Microsoft Store licence",
-            Rationale: "B4.1 touchpoint 1: Store licensing through the platform wrapper. NOT "
-                       + "BUILT: arrives at C6",
+            Rationale: "Store licensing through the platform wrapper. NOT "
+                       + "BUILT",
             Built: false),
     ];
 
     /// <summary>The Store check's noun. It cannot live in <see cref="All"/> because it names the
-    /// store, which depends on C1's `[Application]` argument (B6.4, O-15).</summary>
+    /// store, which depends on the `[Application]` argument.</summary>
     public static NetworkTouchpoint Store(string storeName) => new(
         Assembly: "Store",
         UserFacingNoun: storeName + "'s own licence check and updates",
@@ -54,9 +54,9 @@ public static class NetworkTouchpoints
         Built: true);
 
     /// <summary>
-    /// B4.2 and B4.9: what the About surface lists as network touchpoints. It is the same list as
+    /// What the About surface lists as network touchpoints. It is the same list as
     /// the Privacy notice, except that a touchpoint whose product has not been added to the file is
-    /// not offered, because no command can reach it (B4.8).
+    /// not offered, because no command can reach it.
     /// </summary>
     public static IReadOnlyList<NetworkTouchpoint> ForAbout(bool packOffered, string? storeName) =>
     [
@@ -65,8 +65,8 @@ public static class NetworkTouchpoints
     ];
 
     /// <summary>
-    /// Only what is actually in this build. A touchpoint arrives at a chunk and its text is
-    /// extended in the same change (B4.1), so the list never claims a check that is not there.
+    /// Only what is actually in this build. A touchpoint is added and its text is
+    /// extended in the same change, so the list never claims a check that is not there.
     /// </summary>
     public static IReadOnlyList<NetworkTouchpoint> Built => [.. All.Where(t => t.Built)];
 

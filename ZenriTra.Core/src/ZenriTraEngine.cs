@@ -101,7 +101,7 @@ public sealed class ZenriTraEngine
     /// <summary>Process many source documents, then flag doubled parcel numbers across the batch.</summary>
     /// <remarks>
     /// Much of what arrives is not a registration form at all — exchange policies, surrender notices.
-    /// One such file must never take the whole batch down with it (worklog 166): the failure is recorded
+    /// One such file must never take the whole batch down with it: the failure is recorded
     /// on that document and the rest are still read.
     /// </remarks>
     public IReadOnlyList<DocumentResult> ProcessBatch(IEnumerable<string> pdfPaths)
@@ -141,7 +141,7 @@ public sealed class ZenriTraEngine
         if (ranked.Count == 0)
             return Degrade(doc, default, route) with { Route = route };
 
-        // A pack is most clearly "the right form" when almost all of its anchors are present (worklog 138).
+        // A pack is most clearly "the right form" when almost all of its anchors are present.
         foreach (var match in ranked.Where(c => c.IsUsable))
         {
             var result = new TemplateExtractor(match.Pack).Extract(doc, tier);
@@ -158,7 +158,7 @@ public sealed class ZenriTraEngine
         // The strongest pack matched some anchors but its fields did not fill from this text — most
         // often a form version or jurisdiction variant the template was not written for. Name the pack
         // the matched anchors point at in the flag, but make the low read explicit rather than presenting
-        // blank fields as a confident green (worklog 141).
+        // blank fields as a confident green.
         var best = ranked[0];
         // The best pack is extracted again only to report its counts in the flag. If no usable
         // pack filled, this is either a pack that failed the fill floor or one with too few

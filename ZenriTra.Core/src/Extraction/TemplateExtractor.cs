@@ -6,7 +6,6 @@ namespace ZenriTra.Core.Extraction;
 
 /// <summary>
 /// Reads declared fields against a selected <see cref="TemplatePack"/>.
-/// IMPLEMENTATION_PLAN.md Phase 06.
 ///
 /// Reference pack: <c>contracts/dependency-lease/v1</c>.
 ///
@@ -171,7 +170,7 @@ public sealed class TemplateExtractor : IFieldExtractor
     }
 
     /// <summary>A label word a row reader failed to take from under a label
-    /// must never come back as the label's value — AF repeat-62: an empty
+    /// must never come back as the label's value: an empty
     /// short annex column read a ring-checkbox caption as the lessor's type at
     /// 0.90.</summary>
     private HashSet<string>? _labelWords;
@@ -191,7 +190,7 @@ public sealed class TemplateExtractor : IFieldExtractor
     /// <summary>Words that mark running text rather than a field value: the
     /// sentence case a property description begins with. After a line-wrap
     /// ate the punctuation the colon check alone cannot tell the two apart.
-    /// AF repeat-72: the premises were read as seven words of
+    /// The premises were read as seven words of
     /// schedule prose.</summary>
     private static readonly HashSet<string> FunctionWords = new(StringComparer.Ordinal)
     {
@@ -252,7 +251,7 @@ public sealed class TemplateExtractor : IFieldExtractor
     /// <summary>For each named section, find its heading and the page/row at
     /// which the NEXT declared section begins. A field scoped to a section is
     /// only read between those two anchors — the grounding every later
-    /// component depends on (CONTRACT_REFERENCE.md § Assumptions).</summary>
+    /// component depends on.</summary>
     private Dictionary<string, SectionRange> ComputeSections(List<TextRow> rows)
     {
         var result = new Dictionary<string, SectionRange>();
@@ -326,10 +325,9 @@ public sealed class TemplateExtractor : IFieldExtractor
                     };
                     // A label word can never be a field's value: below an empty
                     // column the reader stopped at one space ("Commercial:   🅾
-                    // Other" AF repeat-62).
+                    // Other").
                     if (found && IsLabelWord(value!)) found = false;
-                    // A printed value is never the continuation of a sentence
-                    // (AF campaign-69).
+                    // A printed value is never the continuation of a sentence.
                     if (found && IsProseFragment(value)) found = false;
                     // A rejected value moves on to the next rule on the same row, not to the next
                     // row.
@@ -346,7 +344,7 @@ public sealed class TemplateExtractor : IFieldExtractor
     }
     #endregion
 
-    #region Arabic value band (ADR 05)
+    #region Arabic value band
 
     /// <summary>
     /// Reads an Arabic-script field's value: the Arabic-bearing pieces of the

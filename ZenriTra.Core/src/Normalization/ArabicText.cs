@@ -2,18 +2,18 @@ using System.Text;
 
 namespace ZenriTra.Core.Normalization;
 
-/// <summary>Arabic text normalization (v1.4 §4.4). Contract artifacts carry text in two broken reading orders:
-/// (a) the Telerik/DLD string-art order whose PAGE-level reversal is the text-fingerprint integrity failure (floor #6),
+/// <summary>Arabic text normalization. Contract artifacts carry text in two broken reading orders:
+/// (a) the Telerik/DLD string-art order whose PAGE-level reversal is the text-fingerprint integrity failure,
 /// and (b) presentation-ready visual-order runs (PUA glyph codes / code-block order) that recover only through a
 /// run-level presentation-forms fold plus a separate run-order decision.
-/// Normalization is diagnostic text and anchor support, NEVER parent/child proof (core principle 1).
-/// v1.4 §2.3 rule 1: recovery follows from producer identity / observed glyph behavior, before any noise filter.
+/// Normalization is diagnostic text and anchor support, NEVER parent/child proof.
+/// Recovery follows from producer identity / observed glyph behavior, before any noise filter.
 ///
 /// FAMILIES: recovery branches on ProducerFamily, not on glyph evidence alone. Glyph evidence still
 /// detects which algorithm applies (DLD string art vs presentation forms) when the producer is unknown.</summary>
 public static class ArabicText
 {
-    /// <summary>DLD/Telerik STRING-ART string -> logical string. Loaded from the embedded TSV (v1.4 §4.4 — the
+    /// <summary>DLD/Telerik STRING-ART string -> logical string. Loaded from the embedded TSV (the
     /// dictionary is the contract's own published artifact, one source of truth, never copied into C#).</summary>
     private static readonly IReadOnlyDictionary<char, string> TelerikMap = LoadTelerikMap();
 
@@ -33,7 +33,7 @@ public static class ArabicText
             // The length test comes after StartsWith, which returns false on an empty line, so
             // blank lines and # comment lines are both skipped.
             if (line.StartsWith('#') || line.Length == 0) continue;
-            var cols = line.Split('\t');   // TSV, not CSV (v1.0 retro §11)
+            var cols = line.Split('\t');   // TSV, not CSV
             // Column 0 is a hex code point narrowed to a single char, and column 2 is the
             // replacement text; rows with fewer than three columns are ignored, and a later row
             // for the same code overwrites an earlier one.
@@ -44,8 +44,8 @@ public static class ArabicText
 
     public static bool ContainsGreek(string s) => s.Any(c => c is >= '\u0370' and <= '\u03FF');
 
-    /// <summary>PP-AR-NORM · Map Arabic-Indic (U+0660..) and Extended Arabic-Indic (U+06F0..) digits to ASCII,
-    /// per grammar §6. Genuinely Arabic IDENTITY digits, not a pack heuristic — per-page/run-local, so it stays in
+    /// <summary>Map Arabic-Indic (U+0660..) and Extended Arabic-Indic (U+06F0..) digits to ASCII.
+    /// Genuinely Arabic IDENTITY digits, not a pack heuristic — per-page/run-local, so it stays in
     /// core. Cues and anchors that legitimately carry digits otherwise fail on artifacts that carry Arabic-Indic digits.</summary>
     public static string NormalizeDigits(string s)
     {
@@ -60,7 +60,7 @@ public static class ArabicText
         return sb.ToString();
     }
 
-    /// <summary>Alef-variant and decorative-tatweel fold for ANCHOR/NUMBER matching ONLY (v1.4 4.4): alef with
+    /// <summary>Alef-variant and decorative-tatweel fold for ANCHOR/NUMBER matching ONLY: alef with
     /// madda, hamza above/below and wasla fold to bare alef. Finding VALUES stay in their recovered original glyphs.
     /// Pack-declared anchors use the same fold - a per-pack normalization defeats the pack's own purpose.</summary>
     public static string FoldForAnchors(string s)
@@ -171,7 +171,7 @@ public static class ArabicText
         foreach (var c in run)
         {
             if (TelerikMap.TryGetValue(c, out var value))
-                for (int i = value.Length - 1; i >= 0; i--) sb.Append(value[i]);   // level-reversal per component (v1.3 §8.1)
+                for (int i = value.Length - 1; i >= 0; i--) sb.Append(value[i]);   // level-reversal per component
             else
                 sb.Append(c);
         }

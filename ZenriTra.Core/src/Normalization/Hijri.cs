@@ -2,14 +2,14 @@ using System.Globalization;
 
 namespace ZenriTra.Core.Normalization;
 
-/// <summary>Ambient-calendar (Umm al-Qura) normalization (§8.3). Deterministic; no AI, no API.</summary>
+/// <summary>Ambient-calendar (Umm al-Qura) normalization. Deterministic; no AI, no API.</summary>
 public static class Hijri
 {
     private static readonly UmAlQuraCalendar Cal = new();
 
     /// <summary>Normalize a PRINTED Hijri date to ISO <c>yyyy-MM-dd</c>. Handles the numeric gateway shapes
     /// of the source corpus: 1443-07-01, 01-07-1443 and 1/1/1436. Year-first when the first part has four
-    /// digits, otherwise day-first (v1.1 §8.1). null = unparseable.</summary>
+    /// digits, otherwise day-first. null = unparseable.</summary>
     public static string? NormalizePrinted(string? raw)
     {
         // Digits are folded first, so Arabic-Indic dates go through the same numeric checks as
@@ -30,7 +30,7 @@ public static class Hijri
         return IsValidHijri(year, month, day) ? $"{year:D4}-{month:D2}-{day:D2}" : null;
     }
 
-    /// <summary>Ambient-calendar -> Gregorian. Never used for source_file labels (v1.1 §8.1).</summary>
+    /// <summary>Ambient-calendar -> Gregorian. Never used for source_file labels.</summary>
     public static string? ToGregorian(string? hijriIso)
     {
         if (string.IsNullOrWhiteSpace(hijriIso)) return null;

@@ -2,13 +2,13 @@ using System.Globalization;
 
 namespace ZenriTra.Core.Normalization;
 
-/// <summary>Deterministic per-field normalization (v1.1 §8) and the deterministic law (v1.2 §7.7):
+/// <summary>Deterministic per-field normalization:
 /// day-first dates, comma-stripped amounts, currency by token, scope kept explicit.
-/// NOT a specific pack's anchor cues — those are the pack's slots table (v1.1 §1.1).</summary>
+/// NOT a specific pack's anchor cues — those are the pack's slots table.</summary>
 public static class Values
 {
-    /// <summary>PP-AR-NORM (v1.1 P4): source values as printed are Arabic-primary. Digits are folded to
-    /// ASCII per grammar §6 — the documented extension point for an Arabic-primary corpus.</summary>
+    /// <summary>Source values as printed are Arabic-primary. Digits are folded to
+    /// ASCII — the documented extension point for an Arabic-primary corpus.</summary>
     private static readonly string[] DateFormats =
     {
         "dd/MM/yyyy", "dd-MM-yyyy", "yyyy-MM-dd", "yyyy/MM/dd", "d/M/yyyy", "dd.MM.yyyy",
@@ -68,10 +68,10 @@ public static class Values
         return string.Concat(parts[..^1]) + "." + last;
     }
 
-    // v1.3 §9.5: Arabic corpora write currency tokens Arabic-script (درهم/ريال/دينار) just as often as Latin
+    // Arabic corpora write currency tokens Arabic-script (درهم/ريال/دينار) just as often as Latin
     // (AED/SAR/BHD). Whole-word tokens match only as whole words after splitting at non-letters, so SR inside
     // "BROKER" is no currency; the others match anywhere in the upper-cased text.
-    /// <summary>(token, ISO, wholeWord, generic). Generic entries (v1.5 §11: euro, Mexican peso, Chilean peso,
+    /// <summary>(token, ISO, wholeWord, generic). Generic entries (euro, Mexican peso, Chilean peso,
     /// Panamanian balboa) are considered only on a generic lookup.</summary>
     private static readonly (string Token, string Iso, bool Whole, bool Generic)[] CurrencyTokenTable =
     {
@@ -79,7 +79,7 @@ public static class Values
         ("SAR", "SAR", true, false), ("SR", "SAR", true, false), ("QAR", "QAR", true, false),
         ("BHD", "BHD", true, false), ("USD", "USD", true, false), ("$", "USD", false, false),
         ("درهم", "AED", false, false), ("ريال", "SAR", false, false), ("دينار", "BHD", false, false),
-        // v1.5 §11 PP-MULTI-NORM — tokens only (§1.5 / v1.4 §8.5); never a cue.
+        // Tokens only; never a cue.
         ("EUR", "EUR", true, true), ("EURO", "EUR", true, true), ("EUROS", "EUR", true, true),
         ("€", "EUR", false, true),
         ("MXN", "MXN", true, true), ("M.N.", "MXN", false, true), ("PESOS MEXICANOS", "MXN", false, true),
@@ -105,7 +105,7 @@ public static class Values
         foreach (var e in CurrencyTokenTable)
         {
             if (e.Generic && !generic) continue;   // generic tokens only on a generic lookup
-            if (e.Token == "$" && !bareDollar) continue;   // v1.3.1 §16.14.3
+            if (e.Token == "$" && !bareDollar) continue;
             if (generic && GulfAbbreviations.Contains(e.Token)) continue;
             // Each token is added at most once and in table order, not in the order it appears in
             // the text.
@@ -126,7 +126,7 @@ public static class Values
         return CurrencyPrecedence.FirstOrDefault(isos.Contains);
     }
 
-    // Language is routing (v1.6 §7.4), not normalization: the language-taking overloads delegate unchanged.
+    // Language is routing, not normalization: the language-taking overloads delegate unchanged.
     public static IReadOnlyList<string> CurrencyTokens(string? raw, string? language) => CurrencyTokens(raw);
 
     public static string? Currency(string? raw, string? language) => Resolve(CurrencyTokens(raw, language));

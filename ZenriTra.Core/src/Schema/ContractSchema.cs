@@ -1,11 +1,11 @@
 
 namespace ZenriTra.Core.Schema;
 
-/// <summary>The ontology, as data (v1.2 §15). One contract row, one payment row per schedule item; Excel/on-prem are projections of this (§10.3).
-/// Sources: v1.2 §15; column set extended per v1.3 §16.7 (policy columns + fields_from_second_document).</summary>
+/// <summary>The ontology, as data. One contract row, one payment row per schedule item; Excel/on-prem are projections of this.
+/// The column set is extended by policy columns and fields_from_second_document.</summary>
 public static class ContractSchema
 {
-    /// <summary>Per-row diagnostics present as source/confidence/evidence bundles in the v1.2 core `field.*` set (v1.2 §15)
+    /// <summary>Per-row diagnostics present as source/confidence/evidence bundles in the core `field.*` set
     /// — they never become row columns, so consumers must treat them as absent.</summary>
     public static readonly IReadOnlySet<string> InternalDiagnostics = new HashSet<string>
     {
@@ -32,23 +32,23 @@ public static class ContractSchema
         "annual_rent", "currency", "contract_value", "security_deposit", "cheque_count",
         "renewal_notice_days", "renewal_terms",
         "source_file", "source_pages", "extraction_tier", "row_confidence", "needs_review", "red_flags",
-        // v1.3 §16.7 additions
+        // additions
         "contract_date", "extraction_route", "fields_from_second_document", "property_usage",
     };
 
     public static readonly IReadOnlyList<string> PaymentColumns = new[]
     {
         "contract_id", "seq", "due_date", "due_date_hijri", "amount", "currency", "cheque_number", "bank_name", "confidence",
-        // v1.3 §16.7 — populated only where the schedule carried the parsed column
+        // populated only where the schedule carried the parsed column
         "charge_type", "charge_label", "period_label", "covered_from", "covered_to", "vat_amount", "total_amount", "origin",
     };
 
-    // Additive derived ontology (v1.3 §16.8). Unlike the payment/core columns, all are always declared, with
-    // empty cells where a row/kind lacks a value — an explicit, legitimate empty, not an absence (v1.2 §4.4).
+    // Additive derived ontology. Unlike the payment/core columns, all are always declared, with
+    // empty cells where a row/kind lacks a value — an explicit, legitimate empty, not an absence.
     public static readonly IReadOnlyList<string> KeyDateColumns = new[]
     { "contract_id", "contract_reference", "kind", "key_date", "payment_seq", "calculated_from", "source_file" };
 
-    // Canonical machine forms (v1.2 §8.3); everything else passes through verbatim (v1.1 §8.1).
+    // Canonical machine forms; everything else passes through verbatim.
     public static readonly IReadOnlySet<string> DateColumns = new HashSet<string>
     {
         "start_date", "end_date", "contract_date", "due_date", "covered_from", "covered_to", "key_date",
@@ -61,7 +61,7 @@ public static class ContractSchema
     };
 
     /// <param name="flags">The pack's flags for this contract — part of the row under the producing pack's policy
-    /// (v1.2 §15), so the caller supplies them; <c>red_flags</c> and <c>needs_review</c> project from it.</param>
+    /// so the caller supplies them; <c>red_flags</c> and <c>needs_review</c> project from it.</param>
     public static IReadOnlyDictionary<string, string> ToContractRow(DocumentResult doc, string contractId, IReadOnlyList<RedFlag> flags)
     {
         // Every declared column is pre-filled with "" before any value is written, so a field the
@@ -82,8 +82,8 @@ public static class ContractSchema
         row["source_file"] = doc.SourceFile;
         row["source_pages"] = SourcePages(doc);
         row["extraction_tier"] = doc.Tier.ToString();
-        row["extraction_route"] = doc.Route.ToString();       // additive, always populated (not schema migration, v1.3 §16.7)
-        var confidence = RowConfidence(doc);   // a document-wide quality proxy per critical field (v1.3 §4.2)
+        row["extraction_route"] = doc.Route.ToString();       // additive, always populated (not schema migration)
+        var confidence = RowConfidence(doc);   // a document-wide quality proxy per critical field
         row["row_confidence"] = confidence.ToString();
         // Repeated flag codes are collapsed, but needs_review below uses flags.Count, so duplicate
         // flags still count toward review.
@@ -98,7 +98,7 @@ public static class ContractSchema
 
     private static readonly string[] CriticalFields = { "registration_number", "start_date", "end_date", "annual_rent", "landlord_name_en", "tenant_name_en" };
 
-    /// <summary>Row confidence = the minimum confidence over the CRITICAL fields (v1.4 §4.2). Absent critical fields
+    /// <summary>Row confidence = the minimum confidence over the CRITICAL fields. Absent critical fields
     /// (none of the critical fields has a value) project Low.</summary>
     public static Confidence RowConfidence(DocumentResult doc)
     {
@@ -112,7 +112,7 @@ public static class ContractSchema
         return confidences.Min();
     }
 
-    /// <summary>Names, once each, of the fields the second document of a composite (v1.3 §16.6) resolved — the
+    /// <summary>Names, once each, of the fields the second document of a composite resolved — the
     /// empty string for single packs, exactly as <c>fields_from_second_document</c> always was.</summary>
     private static string SecondDocumentFields(DocumentResult doc)
     {

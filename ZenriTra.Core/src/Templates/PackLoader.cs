@@ -25,7 +25,7 @@ public static class PackLoader
         List<string> Sections,
         TableDto? Schedule,
         TableDto? RentSchedule,
-        // D-117. Absent in a pack written before the role was declared, so an absent
+        // Absent in a pack written before the role was declared, so an absent
         // value is rejected rather than defaulted.
         [property: JsonPropertyName("documentRole")] string DocumentRole);
 
@@ -77,7 +77,7 @@ public static class PackLoader
     /// </summary>
     private static ZoneRule ParseRule(string s) => Enum.Parse<ZoneRule>(s, ignoreCase: true);
 
-    /// <summary>Fails LOUD. A bundled PDF is merged by document PRECEDENCE (D-117), and a pack that
+    /// <summary>Fails LOUD. A bundled PDF is merged by document PRECEDENCE, and a pack that
     /// never said what it reads cannot take part in that at all, so no default is invented.</summary>
     private static DocumentRole ParseRole(string s, string family)
     {
