@@ -22,7 +22,7 @@ public sealed record PaymentRow(
     // Normalised charge type — `Wire.Charges.ChargeRegister.TypeOf` — stamped once,
     // downstream. `unknown` is the normal state for a payment schedule: most rows are
     // rent and the type comes from <see cref="ChargeLabel"/> or is left open.
-    string ChargeType = "unknown",
+    string ChargeType = Schema.ChargeTypes.Unknown,
     /// <summary>The lease's own wording for what this row charges.</summary>
     string? ChargeLabel = null,
     /// <summary>The period a payment-schedule row relates to, as printed — e.g.

@@ -12,7 +12,7 @@ public static class BatchReport
 
     public static void Write(BatchDataset data, string path, ExportLabels labels)
     {
-        var rows = data.Results.Select(doc => (IReadOnlyDictionary<string, string>)new Dictionary<string, string>
+        var rows = data.Results.Select(doc => new Dictionary<string, string>
         {
             ["source_file"] = doc.SourceFile,
             ["form_family"] = doc.FormFamily ?? "",

@@ -114,7 +114,7 @@ internal static class RentScheduleExtractor
         // Years[0] is reachable because a uniform basis requires at least one year.
         return read.Basis == AnnualRentBasis.Uniform
             ? (read.Years[0].AnnualAmount, read.Years[0].AnnualRawText)
-            : ((string?)null, (string?)null);
+            : (null, null);
     }
 
     /// <summary>

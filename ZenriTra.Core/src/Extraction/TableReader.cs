@@ -90,7 +90,7 @@ internal static class TableReader
         // The currency is read from the joined heading text. On the title line, the anchor phrase
         // has already been removed.
         var currency = Values.Currency(
-            string.Join(" ", heading.Select((TextRow h) => h.Text)));
+            string.Join(" ", heading.Select(h => h.Text)));
 
         var dataRows = new List<DataRow>();
         // Lines that are not data rows are held and attached to their owning rows once
@@ -211,7 +211,7 @@ internal static class TableReader
     /// </summary>
     private static List<Column>? ResolveColumns(TableSpec spec, List<TextRow> heading)
     {
-        var hw = heading.SelectMany((TextRow h) => h.Words()).ToList();
+        var hw = heading.SelectMany(h => h.Words()).ToList();
 
         var spans = new (string Role, double Left, double Right)?[spec.Columns.Count];
         var orphan = new bool[spec.Columns.Count];
@@ -284,22 +284,22 @@ internal static class TableReader
             return null;
 
         // Each column's extent is the union of the heading words nearest to it.
-        var extents = anchored.ToDictionary((a) => a.Item1, a => (a.Left, a.Right));
+        var extents = anchored.ToDictionary(a => a.Role, a => (a.Left, a.Right));
         foreach (var heading_word in hw)
         {
             var centre = (heading_word.Left + heading_word.Right) / 2;
             // Heading words are assigned by the distance between centres. On a tie, the column
             // that comes first in spec order wins.
             var owner = anchored.OrderBy(a => Math.Abs((a.Left + a.Right) / 2 - centre)).First();
-            var prior = extents[owner.Item1];
-            extents[owner.Item1] = (Math.Min(prior.Left, heading_word.Left),
+            var prior = extents[owner.Role];
+            extents[owner.Role] = (Math.Min(prior.Left, heading_word.Left),
                 Math.Max(prior.Right, heading_word.Right));
         }
 
         // Columns are returned left to right by their left edge, whatever order the spec lists
         // them in.
         return anchored
-            .Select(a => new Column(a.Item1, extents[a.Item1].Left, extents[a.Item1].Right))
+            .Select(a => new Column(a.Role, extents[a.Role].Left, extents[a.Role].Right))
             .OrderBy(c => c.Left).ToList();
     }
 
@@ -310,7 +310,7 @@ internal static class TableReader
     private static Dictionary<string, List<string>> Split(
         TextRow row, List<Column> columns)
     {
-        var cells = columns.ToDictionary((Column c) => c.Role, _ => new List<(string Word, double Left)>());
+        var cells = columns.ToDictionary(c => c.Role, _ => new List<(string Word, double Left)>());
         foreach (var (word, left, right) in row.Words())
         {
             var centre = (left + right) / 2;
@@ -401,13 +401,13 @@ internal static class TableReader
     /// </summary>
     private static DataRow? Owner(TextRow line, List<DataRow> dataRows)
     {
-        var page = dataRows.Where((DataRow d) => d.Row.Page == line.Page)
-            .OrderByDescending((DataRow d) => d.Row.Y).ToList();
+        var page = dataRows.Where(d => d.Row.Page == line.Page)
+            .OrderByDescending(d => d.Row.Y).ToList();
 
         if (page.Count == 0)
             return null;
 
-        var nearest = page.MinBy((DataRow d) => Math.Abs(d.Row.Y - line.Y))!;
+        var nearest = page.MinBy(d => Math.Abs(d.Row.Y - line.Y))!;
 
         // The page's rows are sorted by Y, highest first, so first is the top row and last is the
         // bottom row.
@@ -445,7 +445,7 @@ internal static class TableReader
         for (var i = 1; i < dataRows.Count; i++)
         {
             if (dataRows[i].Row.Page == dataRows[i - 1].Row.Page)
-                steps.Add(Math.Abs((double)(dataRows[i - 1].Row.Y - dataRows[i].Row.Y)));
+                steps.Add(Math.Abs(dataRows[i - 1].Row.Y - dataRows[i].Row.Y));
         }
 
         if (steps.Count == 0)
@@ -465,7 +465,7 @@ internal static class TableReader
     {
         // Lines are sorted by descending Y, so the line with the greater Y comes first and its
         // words head each cell.
-        var lines = data.Fragments.Append(data.Row).OrderByDescending((TextRow r) => r.Y).ToList();
+        var lines = data.Fragments.Append(data.Row).OrderByDescending(r => r.Y).ToList();
 
         var cells = new Dictionary<string, List<string>>();
         foreach (var line in lines)
@@ -478,7 +478,7 @@ internal static class TableReader
         }
 
         // One poorly read line lowers the whole row's confidence.
-        return new TableRow(cells, lines.Min((TextRow r) => r.Confidence));
+        return new TableRow(cells, lines.Min(r => r.Confidence));
     }
 
     /// <summary>A schedule's rows, the terminator line's cells, and the heading's currency.</summary>

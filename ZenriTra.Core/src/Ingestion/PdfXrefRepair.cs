@@ -143,7 +143,7 @@ internal static class PdfXrefRepair
                 .Append(offsets[info.Value].Generation.ToString(CultureInfo.InvariantCulture)).Append(" R");
         }
 
-        tail.Append(" >>\nstartxref\n").Append(xrefPosition.ToString(CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture)).Append("\n%%EOF\n");
+        tail.Append(" >>\nstartxref\n").Append(xrefPosition.ToString(CultureInfo.InvariantCulture)).Append("\n%%EOF\n");
 
         var tailBytes = Latin1.GetBytes(tail.ToString());
         var result = new byte[pdf.Length + tailBytes.Length];

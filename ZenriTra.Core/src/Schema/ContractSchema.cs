@@ -118,7 +118,7 @@ public static class ContractSchema
     {
         // A composite family name is expected to read "A + B"; any other number of parts,
         // including no family at all, gives no second-document list.
-        var parts = (doc.FormFamily ?? "").Split(" + ");
+        var parts = (doc.FormFamily ?? "").Split(Extraction.BundleMerge.FamilyJoin);
         if (parts.Length != 2) return "";
         var second = parts[1];
         // Names are sorted with ordinal comparison and de-duplicated, so the cell reads the same

@@ -372,9 +372,9 @@ public static class RedFlags
         if (doc.Payments.Count > 0)
         {
             // Charge types are matched by exact, case-sensitive string equality.
-            var hasDeposit = doc.Payments.Any(p => p.ChargeType == "security_deposit");
-            var hasCommission = doc.Payments.Any(p => p.ChargeType == "commission");
-            var hasFee = doc.Payments.Any(p => p.ChargeType == "registration_fee");
+            var hasDeposit = doc.Payments.Any(p => p.ChargeType == ChargeTypes.SecurityDeposit);
+            var hasCommission = doc.Payments.Any(p => p.ChargeType == ChargeTypes.Commission);
+            var hasFee = doc.Payments.Any(p => p.ChargeType == ChargeTypes.RegistrationFee);
             // A schedule with none of the three charges is treated as a later-year schedule and
             // not flagged. A flag is raised only when the set is partial.
             if (hasDeposit || hasCommission || hasFee)
