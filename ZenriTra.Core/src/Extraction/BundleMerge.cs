@@ -49,20 +49,20 @@ public static class BundleMerge
         // The agreement's schedule is taken only when the record has no payments at all; the two
         // are never mixed.
         var payments = record.Payments;
-        var schedule = false;
+        var paymentsFromAgreement = false;
         if (payments.Count == 0 && agreement.Payments.Count > 0)
         {
             payments = agreement.Payments;
-            schedule = true;
+            paymentsFromAgreement = true;
         }
 
         // The family shows both halves only when the agreement actually contributed something.
-        var family = (filled.Count > 0 || schedule) && record.FormFamily != null && agreement.FormFamily != null
+        var family = (filled.Count > 0 || paymentsFromAgreement) && record.FormFamily != null && agreement.FormFamily != null
             ? record.FormFamily + FamilyJoin + agreement.FormFamily
             : record.FormFamily;
         // Any earlier RF23 is dropped first, so merging leaves exactly one source notice.
         var flags = record.RedFlags.Where(f => f.Code != "RF23")
-            .Append(SourceNotice(record, agreement, recordPages, agreementPages, unreadPages, filled, schedule))
+            .Append(SourceNotice(record, agreement, recordPages, agreementPages, unreadPages, filled, paymentsFromAgreement))
             .ToList();
 
         return record with { FormFamily = family, Fields = fields, RedFlags = flags, Payments = payments };

@@ -285,15 +285,15 @@ internal static class TableReader
 
         // Each column's extent is the union of the heading words nearest to it.
         var extents = anchored.ToDictionary(a => a.Role, a => (a.Left, a.Right));
-        foreach (var heading_word in hw)
+        foreach (var headingWord in hw)
         {
-            var centre = (heading_word.Left + heading_word.Right) / 2;
+            var centre = (headingWord.Left + headingWord.Right) / 2;
             // Heading words are assigned by the distance between centres. On a tie, the column
             // that comes first in spec order wins.
             var owner = anchored.OrderBy(a => Math.Abs((a.Left + a.Right) / 2 - centre)).First();
             var prior = extents[owner.Role];
-            extents[owner.Role] = (Math.Min(prior.Left, heading_word.Left),
-                Math.Max(prior.Right, heading_word.Right));
+            extents[owner.Role] = (Math.Min(prior.Left, headingWord.Left),
+                Math.Max(prior.Right, headingWord.Right));
         }
 
         // Columns are returned left to right by their left edge, whatever order the spec lists
@@ -425,12 +425,12 @@ internal static class TableReader
         // The allowance comes from the spacing at that edge. For example, with a top row at Y 700
         // and the next row at 686, the spacing is 14, so a line above the top row may lie up to
         // 8.4 points above it.
-        var doubt = page.Count > 1
+        var spacing = page.Count > 1
             ? above ? first - page[1].Row.Y : page[^2].Row.Y - last
             : RowPitch(dataRows);
 
         var distance = above ? line.Y - first : last - line.Y;
-        var reach = doubt * OverhangReach;
+        var reach = spacing * OverhangReach;
 
         return distance <= reach ? nearest : null;
     }

@@ -110,7 +110,7 @@ public static class ArabicText
 
     public static bool LooksVisualOrder(IEnumerable<string> words)
     {
-        int vis = 0, logical = 0;
+        int startsWithArticle = 0, endsWithReversedArticle = 0;
         // The words are joined and then split again, so an entry that contains spaces is counted
         // as several words.
         foreach (var w in string.Join(' ', words).Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -119,14 +119,14 @@ public static class ArabicText
             // and digits, and letter runs shorter than 3 are skipped.
             var letters = new string(w.Where(c => c is >= '\u0621' and <= '\u064A').ToArray());
             if (letters.Length < 3) continue;
-            // The counter names are the reverse of what they count: vis counts words starting with
-            // the logical article ال, and logical counts words ending in the reversed لا.
-            if (letters.StartsWith("ال", StringComparison.Ordinal)) vis++;
-            if (letters.EndsWith("لا", StringComparison.Ordinal)) logical++;
+            // startsWithArticle counts words starting with the logical article ال, and
+            // endsWithReversedArticle counts words ending in the reversed لا.
+            if (letters.StartsWith("ال", StringComparison.Ordinal)) startsWithArticle++;
+            if (letters.EndsWith("لا", StringComparison.Ordinal)) endsWithReversedArticle++;
         }
         // This needs at least two reversed-article words and more than twice as many as the words
         // starting with the article; for example, 3 against 1 passes, 2 against 1 does not.
-        return logical >= 2 && logical > 2 * vis;
+        return endsWithReversedArticle >= 2 && endsWithReversedArticle > 2 * startsWithArticle;
     }
 
     /// <summary>

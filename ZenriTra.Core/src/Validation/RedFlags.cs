@@ -65,8 +65,8 @@ public static class RedFlags
         {
             // Once any row carries a classified charge type, unclassified rows are dropped from
             // the sum along with deposits and fees.
-            var inSchedule = doc.Payments.Any(p => ChargeTypes.IsClassified(p.ChargeType));
-            var rentRows = inSchedule
+            var classified = doc.Payments.Any(p => ChargeTypes.IsClassified(p.ChargeType));
+            var rentRows = classified
                 ? doc.Payments.Where(p => ChargeTypes.IsRent(p.ChargeType)).ToList()
                 : doc.Payments.ToList();
             // A classified schedule with no rent rows has nothing to compare, so no RF02 is
@@ -87,7 +87,7 @@ public static class RedFlags
                 // and four rows of 30000 match.
                 if (all && Math.Abs(sum - expected) > 1m)
                     flags.Add(new RedFlag("RF02",
-                        (inSchedule ? "Rent instalments" : "Payment instalments") + " sum (" + sum.ToString("0.##")
+                        (classified ? "Rent instalments" : "Payment instalments") + " sum (" + sum.ToString("0.##")
                         + ") does not equal " + (years == 1
                             ? "annual rent (" + ar0.ToString("0.##") + ")"
                             : "annual rent for the " + years + "-year term (" + ar0.ToString("0.##") + " x "
@@ -174,9 +174,9 @@ public static class RedFlags
         {
             // This reads the flags already stored on the document, not the ones gathered in this
             // method, so those flags must be set before ForDocument runs.
-            var hasSchedule = doc.RedFlags.Any(f =>
+            var accountedFor = doc.RedFlags.Any(f =>
                 f.Code is "RF10" or "RF15" or "RF24" or "ERR");
-            if (!hasSchedule)
+            if (!accountedFor)
             {
                 flags.Add(new RedFlag("RF11",
                     "No payment schedule was found in this document, so no payment rows were exported for it",
@@ -260,7 +260,7 @@ public static class RedFlags
         // prints VAT produces no "no VAT" complaints.
         var axisTotalled = doc.Payments.Any(p => TryAmount(p.TotalAmount, out _));
         var axisAmounted = doc.Payments.Any(p => TryAmount(p.Amount, out _));
-        var vatReconcilesRows = new List<string>();
+        var missingFigureRows = new List<string>();
         foreach (var pr in doc.Payments)
         {
             var absent = new List<string>();
@@ -269,12 +269,12 @@ public static class RedFlags
             if (axisTotalled && !TryAmount(pr.TotalAmount, out _)) absent.Add("total");
             // A row can list several missing figures, joined as "amount or VAT".
             if (absent.Count > 0)
-                vatReconcilesRows.Add("row " + pr.Sequence + " has no " + string.Join(" or ", absent));
+                missingFigureRows.Add("row " + pr.Sequence + " has no " + string.Join(" or ", absent));
         }
-        if (vatReconcilesRows.Count > 0)
+        if (missingFigureRows.Count > 0)
             flags.Add(new RedFlag("RF21",
                 "A payment row is missing a figure the rest of the schedule prints: "
-                + string.Join("; ", vatReconcilesRows)
+                + string.Join("; ", missingFigureRows)
                 + ". The cell was not read, which is not the same as the document not stating it, "
                 + "so check the page before relying on any total over these rows",
                 null));
@@ -287,11 +287,11 @@ public static class RedFlags
             // Commission and fee rows are excluded here regardless of whether any row is
             // classified, unlike the RF02 sum. An unclassified schedule yields no rent rows, so
             // this check is skipped.
-            var sumAll = doc.Payments.Where(p => ChargeTypes.IsRent(p.ChargeType)).ToList();
-            if (sumAll.Count > 0)
+            var rentRows = doc.Payments.Where(p => ChargeTypes.IsRent(p.ChargeType)).ToList();
+            if (rentRows.Count > 0)
             {
                 var s1 = 0m; var ok = true;
-                foreach (var p in sumAll)
+                foreach (var p in rentRows)
                     if (TryAmount(RowNet(p), out var v)) s1 += v; else ok = false;
                 // This tolerance is one cent, much tighter than RF02's one unit, because it
                 // compares against a printed figure rather than a derived one.
@@ -309,9 +309,9 @@ public static class RedFlags
         {
             // A schedule whose totals appear on only some rows is not checked, because mixing
             // totals and amounts would give a meaningless sum.
-            var total = doc.Payments.Count(p => TryAmount(p.TotalAmount, out _));
-            var useTotal = total == doc.Payments.Count;
-            var useNet = total == 0;
+            var withTotal = doc.Payments.Count(p => TryAmount(p.TotalAmount, out _));
+            var useTotal = withTotal == doc.Payments.Count;
+            var useNet = withTotal == 0;
             if (useTotal || useNet)
             {
                 var s1 = 0m;
@@ -508,9 +508,9 @@ public static class RedFlags
         var contested = entries.GroupBy(p => p[0], StringComparer.OrdinalIgnoreCase)
             .Where(g => g.Count() > 1).Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var contradictions = new List<string>();
-        foreach (var kv in entries)
+        foreach (var parts in entries)
         {
-            var (label, from, to) = (kv[0], kv[1], kv[2]);
+            var (label, from, to) = (parts[0], parts[1], parts[2]);
             if (contested.Contains(label)) continue;
             // The dates are only checked for validity. The later comparison is on the printed
             // strings, so they must be in the same yyyy-MM-dd form as CoveredFrom and CoveredTo.
