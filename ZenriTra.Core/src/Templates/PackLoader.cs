@@ -84,7 +84,7 @@ public static class PackLoader
         if (string.IsNullOrWhiteSpace(s))
             throw new InvalidOperationException(
                 $"pack '{family}' declares no documentRole. Every pack must say whether it reads a " +
-                "'registration-record' or a 'signed-agreement' (D-117): a bundled PDF is merged by " +
+                "'registration-record' or a 'signed-agreement': a bundled PDF is merged by " +
                 "that precedence and an undeclared pack cannot be merged at all.");
         // Hyphens and underscores are stripped before parsing, so "registration-record",
         // "registration_record" and "RegistrationRecord" all map to the same member. Unknown is
