@@ -78,7 +78,7 @@ internal static class Frames
             !string.IsNullOrWhiteSpace(f.Value)) ?? 0;
         var neutralPays = neutralVm.SelectedDocument?.Payments.Count ?? 0;
         summary.AppendLine(
-            $"02-review-extracted.png jurisdiction-neutral specimen (queue 194) as EXTRACTED, its OWN " +
+            $"02-review-extracted.png jurisdiction-neutral specimen as EXTRACTED, its OWN " +
             $"single-document batch: {neutralExtracted} field(s) carry a value, click-to-source box on " +
             $"contract_value, form family {neutralVm.SelectedDocument?.FormFamily}, flags " +
             $"{neutralVm.SelectedDocument?.RedFlagSummary}");
@@ -132,14 +132,14 @@ internal static class Frames
             catalog: () => null));
         SaveAt((FrameworkElement)settingsWindow.Content,
             Path.Combine(outDir, "06-settings.png"), 720, 640);
-        summary.AppendLine("06-settings.png         A6.8 Settings: dates, export defaults, CPU use and " +
+        summary.AppendLine("06-settings.png         Settings: dates, export defaults, CPU use and " +
             "engine preference, the pack section (nothing offered in this build), clear temporary files, licence");
         var aboutWindow = new AboutWindow(new AboutViewModel(
             settingsGate, AppSettings.Defaults, () => false, null, null, Strings.Store_MicrosoftStore));
         SaveAt((FrameworkElement)aboutWindow.Content,
             Path.Combine(outDir, "07-about.png"), 700, 620);
-        summary.AppendLine("07-about.png            A6.8 About: version, the engine the selection policy " +
-            "would choose, the privacy statement, and the third-party notices shipping in-product (B10.6)");
+        summary.AppendLine("07-about.png            About: version, the engine the selection policy " +
+            "would choose, the privacy statement, and the third-party notices shipping in-product");
         try { File.Delete(settingsScratch); } catch { /* per-run payload */ }
 
         // Six neutral leases, each under its own reference, unit and tenant, read by the real engine.
@@ -257,7 +257,7 @@ internal static class Frames
             arabicOk = arabicDoc is not null &&
                 arabicDoc.Fields.Any(f => f.Name == "landlord_name_ar" && !string.IsNullOrWhiteSpace(f.Value)) &&
                 arabicDoc.Fields.Any(f => f.Name == "tenant_name_ar" && !string.IsNullOrWhiteSpace(f.Value));
-            summary.AppendLine("15-store-arabic.png     STORE, LAST: the Arabic specimen (D-197) READ by the real engine, " +
+            summary.AppendLine("15-store-arabic.png     STORE, LAST: the Arabic specimen READ by the real engine, " +
                 $"Accept all high applied, source box on {arabicVm.SelectedField?.Name ?? "(none)"}; " +
                 $"flags {arabicDoc?.RedFlagSummary}. Regional template and AED allowed on this shot only");
             try { File.Delete(arabicScratch); } catch { /* per-run payload */ }
